@@ -1,0 +1,22 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+using Newtonsoft.Json;
+
+namespace Obritia.Models.NetworkModels
+{
+    /// <summary>
+    /// Report payload of three strings. It has no JsonProperty attributes, so the keys match the
+    /// property names.
+    /// </summary>
+    public class CreateReportModel
+    {
+        public string Type { get; set; }
+        
+        public string Date { get; set; }
+
+        public string Data { get; set; }
+    }
+}

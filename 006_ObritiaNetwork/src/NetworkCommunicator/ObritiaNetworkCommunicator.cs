@@ -1,0 +1,110 @@
+using System;
+using System.Net;
+
+namespace Obritia.Network.NetworkCommunicator
+{
+    /// <summary>
+    ///  异步网络连接
+    /// </summary>
+    /// <typeparam name="TRequestResult">存储服务器返回数据类型</typeparam>
+    public abstract class ObritiaNetworkCommunicator<TRequestResult>
+    {
+        #region Public Variables
+
+        /// <summary>
+        /// 网络连接完成事件
+        /// </summary>
+        public event EventHandler<NetworkEventArgs<TRequestResult>> NetworkCommunicationCompletedEvent;
+
+        /// <summary>
+        /// 是否忙
+        /// </summary>
+        public bool IsBusy { get; private set; }
+
+        /// <summary>
+        /// 网络连接的headers
+        /// </summary>
+        public WebHeaderCollection Headers
+        {
+            get { return HttpWebRequester.Headers; }
+        }
+
+        /// <summary>
+        /// 网络连接的方法
+        /// </summary>
+        public string Method
+        {
+            get { return HttpWebRequester.Method; }
+            set { HttpWebRequester.Method = value; }
+        }
+
+        #endregion
+
+        #region Protected Variables
+
+        /// <summary>
+        /// 网络连接器
+        /// </summary>
+        protected HttpWebRequest HttpWebRequester;
+
+        #endregion
+
+        #region Construction
+
+        /// <summary>
+        /// 构造器
+        /// </summary>
+        /// <param name="authToken">认证token</param>
+        /// <param name="url">连接地址</param>
+        protected ObritiaNetworkCommunicator(string authToken, string url)
+        {
+            HttpWebRequester = (HttpWebRequest) WebRequest.Create(url);
+            HttpWebRequester.Headers["Authorization"] = authToken;
+        }
+
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// 触发网络连接完成事件
+        /// </summary>
+        /// <param name="e"></param>
+        protected void OnNetworkCommunicationCompleted(NetworkEventArgs<TRequestResult> e)
+        {
+            IsBusy = false;
+            var tempHandler = NetworkCommunicationCompletedEvent;
+            tempHandler?.Invoke(this, e);
+        }
+
+        /// <summary>
+        /// 开始通讯
+        /// </summary>
+        /// <returns></returns>
+        public bool BeginCommunication()
+        {
+            if (IsBusy)
+                return false;
+
+            IsBusy = true;
+            BeginNetworkCommunication();
+            return true;
+        }
+
+        /// <summary>
+        /// 中断连接
+        /// </summary>
+        public void Abort()
+        {
+            HttpWebRequester.Abort();
+        }
+
+        /// <summary>
+        /// 网络连接内容，留在子类实现
+        /// </summary>
+        protected abstract void BeginNetworkCommunication();
+
+        #endregion
+    }
+
+}

@@ -1,0 +1,11 @@
+namespace Obritia.Sync
+{
+    /// <summary>
+    /// Kinds of item a sync can handle: categories and notes.
+    /// </summary>
+    public enum SyncItemType
+    {
+        Category,
+        Note
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Text;
+using System.IO.IsolatedStorage;
+
+namespace Obritia.Utilities
+{
+    public class ImageStreamToBitmapConverter : System.Windows.Data.IValueConverter
+    {
+        #region IValueConverter 成员
+
+        public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            var stream = value as System.IO.Stream;
+            if (stream == null) return null;
+            var bimage = new System.Windows.Media.Imaging.BitmapImage();
+            bimage.SetSource(stream);
+            return bimage;
+        }
+
+        public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+
+        #endregion
+    }
+
+    public static class DateTimeExtensions
+    {
+        public static string ToUtcTimeString(this DateTime dateTime)
+        {
+            return dateTime.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'");
+        }
+
+        public static string ToFriendlyTime(this string timeString)
+        {
+            DateTime time;
+            if (DateTime.TryParse(timeString, out time))
+            {
+                string longTime = DateTime.Now - time > TwoDay ? time.ToShortDateString() : "昨天";
+                string result = DateTime.Now - time > OneDay ? longTime : "今天";
+                return result;
+            }
+
+            return null;
+        }
+
+        private static TimeSpan OneDay { get { return DateTime.Now - DateTime.Today; } }
+        private static readonly TimeSpan TwoDay = new TimeSpan(2, 0, 0, 0);
+    }
+
+    public static class StreamExtensions
+    {
+        public const string HeaderTemplate = "--{0}\r\nContent-Disposition: form-data; name=\"{1}\"; filename=\"{2}\"\r\nContent-Type: {3}\r\n\r\n";
+
+        public static void WriteMultipartFormData(this Stream dataStream, Stream streamToWrite,
+            string mimeBoundary = "*****", string mimeType = "application/octet-stream", string formKey = "file")
+        {
+            if (dataStream == null)
+                throw new ArgumentNullException("dataStream");
+
+            if (streamToWrite == null)
+                throw new ArgumentNullException("streamToWrite");
+
+            if (mimeBoundary == null)
+                throw new ArgumentNullException("mimeBoundary");
+            if (mimeBoundary.Length == 0)
+                throw new ArgumentException("MIME boundary may not be empty.", "mimeBoundary");
+
+            if (mimeType == null)
+                throw new ArgumentNullException("mimeType");
+            if (mimeType.Length == 0)
+                throw new ArgumentException("MIME type may not be empty.", "mimeType");
+
+            if (formKey == null)
+                throw new ArgumentNullException("formKey");
+            if (formKey.Length == 0)
+                throw new ArgumentException("Form key may not be empty.", "formKey");
+
+            // Build the form data specification for the file payload
+            string headerTemplate = String.Format(HeaderTemplate, mimeBoundary, formKey, DateTime.Now.ToFileTime().ToString() + ".jpg", mimeType);
+
+            byte[] headerbytes = Encoding.UTF8.GetBytes(headerTemplate);
+            streamToWrite.Write(headerbytes, 0, headerbytes.Length);
+
+            // Write the file payload to the form data stream
+            var buffer = new byte[1024];
+            int bytesRead;
+            while ((bytesRead = dataStream.Read(buffer, 0, buffer.Length)) != 0)
+            {
+                streamToWrite.Write(buffer, 0, bytesRead);
+            }
+
+            // Write the trailer
+            byte[] lineending = Encoding.UTF8.GetBytes("\r\n");
+            streamToWrite.Write(lineending, 0, lineending.Length);
+            byte[] boundarybytes = Encoding.UTF8.GetBytes(string.Format("--{0}--", mimeBoundary));
+            streamToWrite.Write(boundarybytes, 0, boundarybytes.Length);
+        }
+
+        public static bool SaveFile(this Stream stream, string filePath)
+        {
+            if (stream == null) return false;
+            stream.Position = 0;
+            using (var fs = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                if (fs.FileExists(filePath))
+                    return false;
+                using (var isoFileStream = fs.OpenFile(filePath, FileMode.Create))
+                {
+                    var buffer = new byte[stream.Length];
+                    stream.Read(buffer, 0, buffer.Length);
+                    isoFileStream.Write(buffer, 0, buffer.Length);
+                    return true;
+                }
+            }
+        }
+
+    }
+
+}
