@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using System.IO.IsolatedStorage;
 
 namespace Obritia.Common
@@ -44,7 +45,7 @@ namespace Obritia.Common
         {
             // The deletion runs on a background task that is not awaited, so the files may still
             // exist when this method returns.
-            TaskEx.Run(()=>
+            Task.Run(()=>
                 {
                     DeleteDirFiles(ObritiaImagesCacheDir);
                     DeleteDirFiles(ObritiaDebugDir);

@@ -1,12 +1,11 @@
 using System.Data.Linq;
 using System.Linq;
-using Microsoft.Phone.Data.Linq;
 using Obritia.Models.DatabaseModels;
 using Obritia.Utilities;
+using Obritia.Models.SyncModels;
 using Obritia.Database.DataAdapter;
 using Obritia.Models.NetworkModels;
 using Newtonsoft.Json.Linq;
-using Obritia.Utilities.Weipan;
 
 namespace Obritia.Database
 {
@@ -30,13 +29,13 @@ namespace Obritia.Database
 
                 // A note the server already knows keeps its row and is queued as DELETED for sync.
                 // A note still CREATED never reached the server, so its row is removed.
-                if (deleteNote.SyncOperation != NoteSyncOperations.CREATED)
+                if (deleteNote.SyncOperation != (int)SyncOperationTypes.Create)
                 {
-                    deleteNote.SyncOperation = NoteSyncOperations.DELETED;
+                    deleteNote.SyncOperation = (int)SyncOperationTypes.Delete;
                 }
                 else
                 {
-                    if (deleteNote.SyncOperation == NoteSyncOperations.CREATED)
+                    if (deleteNote.SyncOperation == (int)SyncOperationTypes.Create)
                     {
                         context.DeleteNote(noteId);
                     }

@@ -36,7 +36,7 @@ namespace Obritia.Sync {
         /// every sync.
         /// </summary>
         private static readonly ObritiaNoteSyncController Singleton = new ObritiaNoteSyncController();
-        private static readonly ObritiaDatabaseAdapter DbAdapter = ObritiaDatabaseAdapter.Create(DataAdapterType.SqlCe);
+        private static readonly ObritiaDatabaseAdapter DbAdapter = ObritiaDatabaseAdapter.Create(DataAdapterType.JsonAdapter);
         private ObritiaNoteSyncController() {
             StringBuilder logStr = new StringBuilder("Init Singleton: ");
             logStr.Append(ToString());
@@ -542,7 +542,7 @@ namespace Obritia.Sync {
                                 {
                                     Item = DbAdapter.ParseDataToNoteItem(noteModel),
                                     ItemType = SyncItemType.Note,
-                                    OperationType = cloudModifiedNotes.Contains(curNote) ? SyncOperationTypes.Modify : SyncOperationTypes.Create
+                                    OperationType = cloudModifiedNotes.Contains(curNote) ? SyncOperationTypes.Update : SyncOperationTypes.Create
                                 });
                             }
                             autoEvent.Set();
@@ -638,7 +638,7 @@ namespace Obritia.Sync {
                                     while (attachmentsWaitForUploading.Count > 0) {
                                         var curAttachment = attachmentsWaitForUploading.Dequeue();
                                         var attachmentHelper = new ObritiaDataUploadCommunicator(AuthToken, ObritiaUrl.ObritiaCreateNoteAttachmentUrl) {
-                                            UploadMode = ObritiaDataUploadMode.File,
+                                            UploadMode = ObritiaDataUploadMode.AttachmentUploadMode,
                                             Data = curAttachment.ToCreateNoteAttachmentModelBytes()
                                         };
                                         attachmentHelper.NetworkCommunicationCompletedEvent += (uploadSender, uploadEventArgs) => {
@@ -779,7 +779,7 @@ namespace Obritia.Sync {
                 while (localNewAttachments.Count > 0) {
                     var curAttachment = localNewAttachments.Dequeue();
                     var networkHelper = new ObritiaDataUploadCommunicator(AuthToken, ObritiaUrl.ObritiaCreateNoteAttachmentUrl) {
-                        UploadMode = ObritiaDataUploadMode.File,
+                        UploadMode = ObritiaDataUploadMode.AttachmentUploadMode,
                         Data = curAttachment.ToCreateNoteAttachmentModelBytes()
                     };
                     networkHelper.NetworkCommunicationCompletedEvent += (uploadSender, uploadEventArgs) => 

@@ -5,27 +5,6 @@ using System.IO.IsolatedStorage;
 
 namespace Obritia.Utilities
 {
-    public class ImageStreamToBitmapConverter : System.Windows.Data.IValueConverter
-    {
-        #region IValueConverter 成员
-
-        public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
-        {
-            var stream = value as System.IO.Stream;
-            if (stream == null) return null;
-            var bimage = new System.Windows.Media.Imaging.BitmapImage();
-            bimage.SetSource(stream);
-            return bimage;
-        }
-
-        public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
-        {
-            throw new NotSupportedException();
-        }
-
-        #endregion
-    }
-
     public static class DateTimeExtensions
     {
         public static string ToUtcTimeString(this DateTime dateTime)
@@ -97,6 +76,22 @@ namespace Obritia.Utilities
             streamToWrite.Write(lineending, 0, lineending.Length);
             byte[] boundarybytes = Encoding.UTF8.GetBytes(string.Format("--{0}--", mimeBoundary));
             streamToWrite.Write(boundarybytes, 0, boundarybytes.Length);
+        }
+
+        public const string FieldTemplate = "--{0}\r\nContent-Disposition: form-data; name=\"{1}\"\r\n\r\n{2}\r\n";
+
+        /// <summary>
+        /// Writes each pair as a form-data field part; the file part written next by the overload
+        /// above, with the same boundary, completes the body.
+        /// </summary>
+        public static void WriteMultipartFormData(this System.Collections.Generic.Dictionary<string, string> formFields,
+            Stream streamToWrite, string mimeBoundary = "*****")
+        {
+            foreach (var field in formFields)
+            {
+                byte[] fieldBytes = Encoding.UTF8.GetBytes(String.Format(FieldTemplate, mimeBoundary, field.Key, field.Value));
+                streamToWrite.Write(fieldBytes, 0, fieldBytes.Length);
+            }
         }
 
         public static bool SaveFile(this Stream stream, string filePath)

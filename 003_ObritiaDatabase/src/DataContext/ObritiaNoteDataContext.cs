@@ -15,10 +15,11 @@ namespace Obritia.Database.DataContext
     /// <summary>
     /// LINQ to SQL context over one user's .sdf file. The file path and connection string are
     /// static, so every instance uses the user last assigned to UserId. Write and delete methods
-    /// only queue changes. Apart from DeleteCategory, nothing here calls SubmitChanges, so callers
-    /// must submit themselves.
+    /// only queue changes. Apart from DeleteCategory, and WriteNote(GetNoteModel) storing the note
+    /// row before its contents, nothing here calls SubmitChanges, so callers must submit
+    /// themselves.
     /// </summary>
-    public sealed class ObritiaNoteDataContext : DataContext
+    public sealed class ObritiaNoteDataContext : System.Data.Linq.DataContext
     {
         //数据库文件夹
         private const string DbDir = "Database";
@@ -283,9 +284,11 @@ namespace Obritia.Database.DataContext
         {
             //将GetNoteModel对象解析为NoteItem数据对象
             NoteItem noteItem = DbAdapter.ParseDataToNoteItem(noteModel);
-            // The note is written first because WriteContents and WriteAttachment skip items whose
-            // note lookup finds nothing.
+            // The note is written and submitted first because WriteContents and WriteAttachment
+            // look it up with a query, which reads stored rows only, and skip items whose note
+            // lookup finds nothing.
             WriteNote(noteItem);
+            SubmitChanges();
             WriteContents(noteModel);
             WriteAttachment(noteModel.Attachments);
         }

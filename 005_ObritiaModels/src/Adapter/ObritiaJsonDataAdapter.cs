@@ -9,7 +9,7 @@ namespace Obritia.Models.Adapter
         /// Returns default(T), null for classes, on any parse error and on null input instead of
         /// throwing, so callers must treat null as failure.
         /// </summary>
-        public static T ConvertDataToEntity<T>(string jsonString)
+        public static T ConvertDataToEntity<T>(this string jsonString)
         {
             T result;
             try
@@ -35,7 +35,7 @@ namespace Obritia.Models.Adapter
             return result;
         }
 
-        public static string ConvertEntityToJsonString(object obj)
+        public static string ConvertEntityToJsonString(this object obj)
         {
             return JsonConvert.SerializeObject(obj);
         }

@@ -7,6 +7,7 @@ using Obritia.Models.NetworkModels;
 using System.IO.IsolatedStorage;
 using System.Text;
 using Obritia.Utilities;
+using Obritia.Models.SyncModels;
 
 namespace Obritia.Models.ModelExtensions
 {
@@ -348,7 +349,7 @@ namespace Obritia.Models.ModelExtensions
             note.Password = getNoteModel.Password;
             note.PasswordHint = getNoteModel.PasswordHint;
             note.SourceUrl = getNoteModel.SourceUrl;
-            note.SyncOperation = (int)SyncStatus.Synced;
+            note.SyncOperation = (int)SyncOperationTypes.None;
             // Tags are kept as JSON text; ToCreateNoteModel and ToGetNoteModel parse them back.
             note.Tags = ObritiaJsonDataAdapter.ConvertEntityToJsonString(getNoteModel.Tags);
             note.Title = getNoteModel.Title;
@@ -460,7 +461,7 @@ namespace Obritia.Models.ModelExtensions
             category.Name = getCategoryModel.Name;
             category.Id = getCategoryModel.Id;
             category.ParentId = getCategoryModel.ParentId;
-            category.SyncOperation = (int)SyncStatus.Synced;
+            category.SyncOperation = (int)SyncOperationTypes.None;
             category.Type = getCategoryModel.Type;
             category.UserId = getCategoryModel.UserId;
             category.Version = getCategoryModel.Version;
@@ -478,7 +479,7 @@ namespace Obritia.Models.ModelExtensions
             attachment.LocalFilePath = string.Empty;
             attachment.NoteVersion = getNoteAttachmentModel.NoteVersion;
             attachment.PreNoteVersion = getNoteAttachmentModel.PreNoteVersion;
-            attachment.SyncOperation = (int)SyncStatus.Synced;
+            attachment.SyncOperation = (int)SyncOperationTypes.None;
             attachment.Type = getNoteAttachmentModel.Type;
             attachment.UploadTime = getNoteAttachmentModel.UploadTime;
             attachment.Url = getNoteAttachmentModel.Url;

@@ -1,15 +1,12 @@
 using System.Globalization;
 using System;
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using Obritia.Models.Adapter;
 using Obritia.Models.ConfigurationModels;
 using Obritia.Models.DatabaseModels;
 using Obritia.Models.NetworkModels;
 using Obritia.Utilities;
+using Obritia.Models.SyncModels;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Text;
@@ -32,7 +29,7 @@ namespace Obritia.Models.ModelExtensions
                                             Id = getCategoryModel.Id,
                                             Name = getCategoryModel.Name,
                                             ParentId = getCategoryModel.ParentId,
-                                            SyncOperation = (int)ObritiaSyncOperation.NoAction,
+                                            SyncOperation = (int)SyncOperationTypes.None,
                                             Type = getCategoryModel.Type,
                                             UserId = getCategoryModel.UserId,
                                             Version = getCategoryModel.Version,
@@ -107,7 +104,7 @@ namespace Obritia.Models.ModelExtensions
                 Password = getNoteModel.Password,
                 PasswordHint = getNoteModel.PasswordHint,
                 SourceUrl = getNoteModel.SourceUrl,
-                SyncOperation = (int)ObritiaSyncOperation.NoAction,
+                SyncOperation = (int)SyncOperationTypes.None,
                 Tags = getNoteModel.Tags.ConvertEntityToJsonString(),
                 Title = getNoteModel.Title,
                 UpdateTime = getNoteModel.UpdateTime,
@@ -237,7 +234,7 @@ namespace Obritia.Models.ModelExtensions
                 NoteId = getAttachmentModel.NoteId,
                 NoteVersion = getAttachmentModel.NoteVersion,
                 PreNoteVersion = getAttachmentModel.PreNoteVersion,
-                SyncOperation = (int)ObritiaSyncOperation.NoAction,
+                SyncOperation = (int)SyncOperationTypes.None,
                 Type = getAttachmentModel.Type,
                 UploadTime = getAttachmentModel.UploadTime,
                 Url = getAttachmentModel.Url,
@@ -268,7 +265,7 @@ namespace Obritia.Models.ModelExtensions
                 Password = createNoteModel.Password,
                 PasswordHint = createNoteModel.PasswordHint,
                 SourceUrl = createNoteModel.SourceUrl,
-                SyncOperation = (int)ObritiaSyncOperation.NoAction,
+                SyncOperation = (int)SyncOperationTypes.None,
                 Tags = createNoteModel.Tags == null ? "[]" : createNoteModel.Tags.ConvertEntityToJsonString(),
                 Title = createNoteModel.Title,
                 UpdateTime = DateTime.Now.ToUtcTimeString(),

@@ -1,11 +1,6 @@
 using System.Linq;
 using System;
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using Obritia.Models.DatabaseModels;
 using Obritia.Models.NetworkModels;
 using Obritia.Models.ViewModels;
