@@ -210,7 +210,7 @@ namespace Obritia.Sync
 
             using (var storage = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                using (var stream = storage.OpenFile(AccountFilePath, FileMode.Open))
+                using (var stream = storage.OpenFile(AccountFilePath, FileMode.Create))
                 {
                     using (var writer = new StreamWriter(stream))
                     {

@@ -77,6 +77,9 @@ namespace Obritia.Network.NetworkCommunicator
                 {
                     errorEventArgs.Message = webException.Message;
                     errorEventArgs.WebExceptionStatus = webException.Status;
+                    var errorResponse = webException.Response as HttpWebResponse;
+                    if (errorResponse != null)
+                        errorEventArgs.StatusCode = errorResponse.StatusCode;
                     OnNetworkCommunicationCompleted(errorEventArgs);
                 }
                 catch (Exception exception)

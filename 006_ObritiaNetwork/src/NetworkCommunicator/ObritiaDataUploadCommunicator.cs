@@ -118,7 +118,8 @@ namespace Obritia.Network.NetworkCommunicator
                         catch (WebException webException)
                         {
                             errorEventArgs.Message = webException.Message;
-                            errorEventArgs.StatusCode = HttpStatusCode.BadRequest;
+                            var errorResponse = webException.Response as HttpWebResponse;
+                            errorEventArgs.StatusCode = errorResponse != null ? errorResponse.StatusCode : HttpStatusCode.BadRequest;
                             errorEventArgs.WebExceptionStatus = webException.Status;
                             errorEventArgs.Success = false;
                             OnNetworkCommunicationCompleted(errorEventArgs);

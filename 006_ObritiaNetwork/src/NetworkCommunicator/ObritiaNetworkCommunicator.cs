@@ -60,6 +60,8 @@ namespace Obritia.Network.NetworkCommunicator
         {
             HttpWebRequester = (HttpWebRequest) WebRequest.Create(url);
             HttpWebRequester.Headers["Authorization"] = authToken;
+            // The phone buffers responses by default; readers here rely on the stream's Length.
+            HttpWebRequester.AllowReadStreamBuffering = true;
         }
 
         #endregion

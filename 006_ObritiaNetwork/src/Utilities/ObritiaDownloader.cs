@@ -37,7 +37,8 @@ namespace Obritia.Network.Utilities
             Cancelled = value.Cancelled;
             Error = value.Error;
             UserState = value.UserState;
-            Result = value.Result;
+            // Result throws when the download failed or was cancelled, so it is read only on success.
+            Result = value.Error == null && !value.Cancelled ? value.Result : null;
         }
     }
 
