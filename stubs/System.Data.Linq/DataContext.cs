@@ -4,7 +4,8 @@
 // read the stored rows; one context gives one object per primary key; EntitySet/EntityRef of
 // materialized entities load through the association's ThisKey/OtherKey; SubmitChanges applies
 // inserts (InsertOnSubmit and new entities reachable through EntitySets), changed columns and
-// deletes by primary key, all or nothing, under one process-wide lock.
+// deletes by primary key, all or nothing, under one process-wide lock. A deleted entity still held
+// in an EntitySet is not inserted again.
 using System;
 using System.Collections.Generic;
 using System.Data.Linq.Mapping;
@@ -26,6 +27,7 @@ namespace System.Data.Linq
         private readonly Dictionary<object, JObject> _originals = new Dictionary<object, JObject>(ReferenceComparer.Instance);
         private readonly List<object> _inserts = new List<object>();
         private readonly List<object> _deletes = new List<object>();
+        private readonly HashSet<object> _gone = new HashSet<object>(ReferenceComparer.Instance);
         private bool _disposed;
 
         public DataContext(string connection)
@@ -123,6 +125,7 @@ namespace System.Data.Linq
                 var meta = MetaType.Get(entity.GetType());
                 _identity.Remove(meta.IdentityOf(meta.KeyOf(_originals[entity])));
                 _originals.Remove(entity);
+                _gone.Add(entity);
             }
             foreach (var entity in inserts)
             {
@@ -142,11 +145,13 @@ namespace System.Data.Linq
             _originals.Clear();
             _inserts.Clear();
             _deletes.Clear();
+            _gone.Clear();
         }
 
         internal void QueueInsert(object entity)
         {
             CheckDisposed();
+            _gone.Remove(entity);
             if (!_inserts.Contains(entity, ReferenceComparer.Instance)) _inserts.Add(entity);
         }
 
@@ -188,7 +193,7 @@ namespace System.Data.Linq
         {
             foreach (var child in MetaType.Get(entity.GetType()).HeldChildren(entity))
             {
-                if (_originals.ContainsKey(child) || inserts.Contains(child, ReferenceComparer.Instance)) continue;
+                if (_originals.ContainsKey(child) || _gone.Contains(child) || inserts.Contains(child, ReferenceComparer.Instance)) continue;
                 inserts.Add(child);
                 CollectNew(child, inserts);
             }

@@ -76,6 +76,22 @@ namespace Obritia.Tests
         }
 
         /// <summary>
+        /// One sync as MainPage runs it, waited for until its completed event.
+        /// </summary>
+        public static Obritia.Sync.SyncCompletedEventArgs Sync(string token)
+        {
+            var controller = Obritia.Sync.ObritiaNoteSyncController.Instance;
+            controller.AuthToken = token;
+            return Wait<Obritia.Sync.SyncCompletedEventArgs>(done =>
+            {
+                EventHandler<Obritia.Sync.SyncCompletedEventArgs> handler = null;
+                handler = (sender, e) => { controller.NotesSyncCompletedEvent -= handler; done(e); };
+                controller.NotesSyncCompletedEvent += handler;
+                if (!controller.BeginSync()) throw new InvalidOperationException("sync not started");
+            }, 60);
+        }
+
+        /// <summary>
         /// Waits for a completion event the code raises on another thread.
         /// </summary>
         public static T Wait<T>(Action<Action<T>> start, int seconds = 20)

@@ -15,9 +15,9 @@ namespace Obritia.Database.DataContext
     /// <summary>
     /// LINQ to SQL context over one user's .sdf file. The file path and connection string are
     /// static, so every instance uses the user last assigned to UserId. Write and delete methods
-    /// only queue changes. Apart from DeleteCategory, and WriteNote(GetNoteModel) storing the note
-    /// row before its contents, nothing here calls SubmitChanges, so callers must submit
-    /// themselves.
+    /// only queue changes. Apart from DeleteCategory, WriteNote(GetNoteModel) storing the note row
+    /// before its contents, and WriteContents storing the removal of old chunks, nothing here
+    /// calls SubmitChanges, so callers must submit themselves.
     /// </summary>
     public sealed class ObritiaNoteDataContext : System.Data.Linq.DataContext
     {
@@ -588,6 +588,10 @@ namespace Obritia.Database.DataContext
                 var oldContent = oldQueue.Dequeue();
                 DeleteContents(oldContent);
             }
+            // The deletions are submitted before the new chunks are written, because the new chunk
+            // Ids repeat the old ones and WriteContent would otherwise update rows queued for
+            // deletion.
+            SubmitChanges();
             //解析开发的笔记数据
             const string imgTag = "<img[^>]+>";
             // AuthToken must be set on this context before writing. A null token leaves "?auth="
