@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Obritia.Common;
+using Obritia.Database;
+using Obritia.DataViewer;
+using Obritia.Models.NetworkModels;
+using Obritia.Models.SyncModels;
+using Obritia.Models.ViewModels;
+using Obritia.Network;
+using Obritia.Sync;
+using Xunit;
+
+namespace Obritia.Tests
+{
+    public class SyncTests : IDisposable
+    {
+        private readonly LocalStore _store = new LocalStore();
+        private readonly GetUserLoginMetadataModel _user = TestServer.SignIn();
+
+        public SyncTests()
+        {
+            ObritiaUserConfigs.Instance.ConfigsData.AuthToken = _user.Token;
+        }
+
+        public void Dispose()
+        {
+            _store.Dispose();
+        }
+
+        private T Server<T>(string method, string url, object body = null, params string[] headers)
+        {
+            return TestServer.Send<T>(method, url, _user.Token, body, headers);
+        }
+
+        private GetNoteModel ServerNote(string id)
+        {
+            return Server<GetNoteModel>("GET", string.Format(ObritiaUrl.ObritiaGetNoteUrl, id, 1));
+        }
+
+        [Fact]
+        public void DownloadsNewChangedAndRemovedServerData()
+        {
+            var category = Server<GetCategoryModel>("POST", ObritiaUrl.ObritiaCreateNoteCategoryUrl, new CreateCategoryModel { Name = "work", AccessLevel = "private" });
+            var html = "<p>" + new string('w', 1200) + "<img src=\"http://files.note.example/pic.png\"/></p>";
+            var note = Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "big", CategoryId = category.Id, Content = html, Tags = new List<string> { "x", "y" } });
+            var attachment = TestServer.UploadAttachment(_user.Token, note.Id, "photo.jpg", new byte[] { 1, 2 });
+            var reported = new List<SyncInProgressEventArgs>();
+            EventHandler<SyncInProgressEventArgs> progress = (sender, e) => { lock (reported) reported.Add(e); };
+            ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent += progress;
+            try
+            {
+                TestServer.Sync(_user.Token);
+            }
+            finally
+            {
+                ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent -= progress;
+            }
+            Assert.Contains(reported, e => e.ItemType == SyncItemType.Note && e.OperationType == SyncOperationTypes.Create);
+            using (var db = _store.Open())
+            {
+                var local = db.NoteItems.Single(n => n.Id == note.Id);
+                Assert.Equal(category.Id, local.CategoryId);
+                Assert.True(local.NoteContents.Count() >= 2);
+                Assert.Equal("[\"x\",\"y\"]", local.Tags);
+                Assert.StartsWith("ww", local.ContentSummary);
+                Assert.Equal(attachment.Url + "?auth=" + _user.Token, local.FirstImageUrl);
+                Assert.Equal(attachment.Url + "?auth=" + _user.Token, local.NoteAttachments.Single().Url);
+            }
+
+            var current = ServerNote(note.Id);
+            current.Title = "changed";
+            Server<GetNoteModel>("POST", string.Format(ObritiaUrl.ObritiaUpdateNoteUrl, note.Id), current, "If-Match", "\"version:" + current.Version + "\"");
+            Server<GetCategoryModel>("DELETE", string.Format(ObritiaUrl.ObritiaDeleteNoteCategoryUrl, category.Id), null, "If-Match", "\"version:" + category.Version + "\"");
+            TestServer.Sync(_user.Token);
+            using (var db = _store.Open())
+            {
+                var local = db.NoteItems.Single(n => n.Id == note.Id);
+                Assert.Equal("changed", local.Title);
+                Assert.Equal("default", local.NoteCategory.Type);
+                Assert.DoesNotContain(db.NoteCategories, c => c.Id == category.Id);
+            }
+        }
+
+        [Fact]
+        public void UploadsLocalCategoryChanges()
+        {
+            TestServer.Sync(_user.Token);
+            using (var db = _store.Open())
+            {
+                var created = LocalStore.Category("local1");
+                created.SyncOperation = (int)SyncOperationTypes.Create;
+                db.WriteCategory(created);
+                db.SubmitChanges();
+            }
+            TestServer.Sync(_user.Token);
+            var onServer = Server<GetNotesMetadataCategoriesModel>("GET", string.Format(ObritiaUrl.ObritiaGetAllNotesMetadataCategoriesUrl, 1)).Categories;
+            var uploaded = onServer.Single(c => c.Name == "clocal1");
+            using (var db = _store.Open())
+            {
+                Assert.DoesNotContain(db.NoteCategories, c => c.Id == "local1");
+                var local = db.NoteCategories.Single(c => c.Id == uploaded.Id);
+                local.Name = "renamed";
+                local.SyncOperation = (int)SyncOperationTypes.Update;
+                db.SubmitChanges();
+            }
+            TestServer.Sync(_user.Token);
+            onServer = Server<GetNotesMetadataCategoriesModel>("GET", string.Format(ObritiaUrl.ObritiaGetAllNotesMetadataCategoriesUrl, 1)).Categories;
+            Assert.Equal("renamed", onServer.Single(c => c.Id == uploaded.Id).Name);
+            using (var db = _store.Open())
+            {
+                db.NoteCategories.Single(c => c.Id == uploaded.Id).SyncOperation = (int)SyncOperationTypes.Delete;
+                db.SubmitChanges();
+            }
+            TestServer.Sync(_user.Token);
+            onServer = Server<GetNotesMetadataCategoriesModel>("GET", string.Format(ObritiaUrl.ObritiaGetAllNotesMetadataCategoriesUrl, 1)).Categories;
+            Assert.DoesNotContain(onServer, c => c.Id == uploaded.Id);
+            using (var db = _store.Open())
+            {
+                Assert.DoesNotContain(db.NoteCategories, c => c.Id == uploaded.Id);
+            }
+        }
+
+        [Fact]
+        public void UploadsEditedAndRemovedNotes()
+        {
+            var edited = Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "e", Content = "old" });
+            var removed = Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "r", Content = "gone" });
+            TestServer.Sync(_user.Token);
+            new ObritiaNoteWriter().UpdateNote(new NoteContentViewModel { Id = edited.Id, Title = "e2", Content = "new" });
+            ObritiaDbHelper.RemoveNote(removed.Id);
+            TestServer.Sync(_user.Token);
+
+            var editedOnServer = ServerNote(edited.Id);
+            Assert.Equal("e2", editedOnServer.Title);
+            Assert.Equal("new", editedOnServer.Content);
+            var removedOnServer = ServerNote(removed.Id);
+            Assert.True(removedOnServer.Deleted);
+            Assert.Equal("gone", removedOnServer.Content);
+            using (var db = _store.Open())
+            {
+                var local = db.NoteItems.Single(n => n.Id == edited.Id);
+                Assert.Equal(editedOnServer.Version, local.Version);
+                Assert.Equal((int)SyncOperationTypes.None, local.SyncOperation);
+            }
+        }
+
+        [Fact]
+        public void SyncControlRefusesAndAlwaysCompletesOnce()
+        {
+            var controller = ObritiaNoteSyncController.Instance;
+            controller.AuthToken = "";
+            Assert.False(controller.BeginSync());
+
+            var completed = 0;
+            EventHandler<SyncCompletedEventArgs> count = (sender, e) => System.Threading.Interlocked.Increment(ref completed);
+            controller.NotesSyncCompletedEvent += count;
+            try
+            {
+                TestServer.Sync("unknown-token");
+                System.Threading.Thread.Sleep(300);
+            }
+            finally
+            {
+                controller.NotesSyncCompletedEvent -= count;
+            }
+            Assert.Equal(1, completed);
+            Assert.False(controller.IsSyncing);
+        }
+    }
+}
