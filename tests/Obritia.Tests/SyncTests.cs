@@ -94,6 +94,9 @@ namespace Obritia.Tests
                 db.SubmitChanges();
             }
             TestServer.Sync(_user.Token);
+            // Category creation is chained on its own and may finish after the completed event.
+            for (var i = 0; i < 50 && _store.Open().NoteCategories.Any(c => c.Id == "local1"); i++)
+                System.Threading.Thread.Sleep(100);
             var onServer = Server<GetNotesMetadataCategoriesModel>("GET", string.Format(ObritiaUrl.ObritiaGetAllNotesMetadataCategoriesUrl, 1)).Categories;
             var uploaded = onServer.Single(c => c.Name == "clocal1");
             using (var db = _store.Open())
@@ -142,6 +145,50 @@ namespace Obritia.Tests
                 var local = db.NoteItems.Single(n => n.Id == edited.Id);
                 Assert.Equal(editedOnServer.Version, local.Version);
                 Assert.Equal((int)SyncOperationTypes.None, local.SyncOperation);
+            }
+        }
+
+        [Fact]
+        public void UploadsLocalAttachmentAndKeepsEditConflictAsCopy()
+        {
+            var note = Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "n", Content = "server" });
+            TestServer.Sync(_user.Token);
+            var path = "Database/" + _store.UserId + "/up.bin";
+            using (var store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
+            using (var file = store.OpenFile(path, System.IO.FileMode.Create))
+                file.Write(new byte[] { 9, 8, 7 }, 0, 3);
+            using (var db = _store.Open())
+            {
+                var local = db.NoteItems.Single(n => n.Id == note.Id);
+                local.NoteAttachments.Add(new Obritia.Models.DatabaseModels.NoteAttachment
+                {
+                    LocalId = "l1", Id = "l1", FileName = "up.bin", Type = "file", UploadTime = "t", Url = "", Checksum = "", Version = "",
+                    LocalFilePath = path, SyncOperation = (int)SyncOperationTypes.Create
+                });
+                db.SubmitChanges();
+            }
+            TestServer.Sync(_user.Token);
+            var uploaded = ServerNote(note.Id).Attachments.Single();
+            Assert.Equal("up.bin", uploaded.FileName);
+            Assert.Equal(3, uploaded.FileSize);
+            using (var db = _store.Open())
+            {
+                Assert.Equal(uploaded.Id, db.NoteItems.Single(n => n.Id == note.Id).NoteAttachments.Single().Id);
+            }
+
+            new Obritia.DataViewer.ObritiaNoteWriter().UpdateNote(new NoteContentViewModel { Id = note.Id, Title = "mine", Content = "local" });
+            var current = ServerNote(note.Id);
+            current.Content = "theirs";
+            Server<GetNoteModel>("POST", string.Format(ObritiaUrl.ObritiaUpdateNoteUrl, note.Id), current, "If-Match", "\"version:" + current.Version + "\"");
+            TestServer.Sync(_user.Token);
+            var titles = Server<GetNotesMetadataCategoriesModel>("GET", string.Format(ObritiaUrl.ObritiaGetAllNotesMetadataCategoriesUrl, 1))
+                .Metadata.Select(m => ServerNote(m.Id).Title).ToList();
+            Assert.Contains("副本 mine", titles);
+            using (var db = _store.Open())
+            {
+                var local = db.NoteItems.Single(n => n.Id == note.Id);
+                Assert.Equal("theirs", string.Concat(local.NoteContents.Select(c => c.ContentNoHTML)));
+                Assert.DoesNotContain(db.NoteItems, n => n.SyncOperation != (int)SyncOperationTypes.None);
             }
         }
 
