@@ -282,12 +282,13 @@ namespace Obritia.Sync {
                 ObritiaNoteDataContext.SetFree();
 
                 #region Upload created category
-                // Unlike the other upload loops, creation is chained through the completion
-                // handler and does not block. Each success dequeues and sends the next category,
-                // so the delete and modify steps below can start while creations are still in
-                // flight. A failed upload ends the chain, and the remaining categories stay marked
-                // 1 until the next sync.
+                // Creation is chained through the completion handler: each success dequeues and
+                // sends the next category. This thread waits for the chain to end, because the
+                // handler uses this data context, which the steps below use and then dispose. A
+                // failed upload ends the chain, and the remaining categories stay marked 1 until
+                // the next sync.
                 if (localNewCategoriesSet.Count > 0) {
+                    var creationDone = new ManualResetEvent(false);
                     NoteCategory localNewCategory = localNewCategoriesSet.Dequeue();
                     var networkHelper = new ObritiaDataUploadCommunicator(AuthToken, ObritiaUrl.ObritiaCreateNoteCategoryUrl) {
                         Data = localNewCategory.ToCreateCategoryModelBytes()
@@ -317,21 +318,20 @@ namespace Obritia.Sync {
                             datacontext.SubmitChanges();
                             ObritiaNoteDataContext.SetFree();
 
-                            if (_stopSynchronize) {
-                                return;
-                            }
-
                             // Later requests reuse the same communicator, with the body built by
                             // DbAdapter.ExtractNoteCategoryToBytes rather than
                             // ToCreateCategoryModelBytes.
-                            if (localNewCategoriesSet.Count > 0) {
+                            if (!_stopSynchronize && localNewCategoriesSet.Count > 0) {
                                 localNewCategory = localNewCategoriesSet.Dequeue();
                                 networkHelper.Data = DbAdapter.ExtractNoteCategoryToBytes(localNewCategory);
                                 networkHelper.BeginCommunication();
+                                return;
                             }
                         }
+                        creationDone.Set();
                     };
                     networkHelper.BeginCommunication();
+                    creationDone.WaitOne();
                 }
                 #endregion
 

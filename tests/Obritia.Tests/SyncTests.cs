@@ -94,9 +94,6 @@ namespace Obritia.Tests
                 db.SubmitChanges();
             }
             TestServer.Sync(_user.Token);
-            // Category creation is chained on its own and may finish after the completed event.
-            for (var i = 0; i < 50 && _store.Open().NoteCategories.Any(c => c.Id == "local1"); i++)
-                System.Threading.Thread.Sleep(100);
             var onServer = Server<GetNotesMetadataCategoriesModel>("GET", string.Format(ObritiaUrl.ObritiaGetAllNotesMetadataCategoriesUrl, 1)).Categories;
             var uploaded = onServer.Single(c => c.Name == "clocal1");
             using (var db = _store.Open())
