@@ -7,6 +7,7 @@ namespace Obritia.BelnoVio
     using Microsoft.Phone.Controls;
     using Microsoft.Phone.Shell;
     using System;
+    using System.Threading.Tasks;
     using System.Collections.Generic;
     using System.Linq;
     using System.Runtime.CompilerServices;
@@ -325,7 +326,7 @@ namespace Obritia.BelnoVio
 
                 // The query runs on a worker thread and reads LoadType and LoadParam there. The
                 // await resumes on the UI thread, where the bound LastNotes collection is updated.
-                List<NoteItemViewModel> notes = await TaskEx.Run(() => LoadCurCategoryNotes(skip, take));
+                List<NoteItemViewModel> notes = await Task.Run(() => LoadCurCategoryNotes(skip, take));
 
                 if (notes.Count > 0)
                 {

@@ -19,6 +19,8 @@ using Obritia.Database;
 using Obritia.Database.DataContext;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
+using Obritia.Models.SyncModels;
 using System.Linq.Expressions;
 using Obritia.Network;
 using Obritia.Utilities;
@@ -150,7 +152,7 @@ namespace Obritia.BelnoVio
             // The query runs on a worker thread with its own data context, which is disposed
             // inside the task. The continuation resumes on the calling thread, which is the UI
             // thread for the scroll handler.
-            var lastNotes = await TaskEx.Run (()=>{
+            var lastNotes = await Task.Run (()=>{
                 using (var db = new ObritiaNoteDataContext(ObritiaNoteDataContext.ConnectionString))
                 {
                     // Deleted != true keeps rows where Deleted is null or false.
@@ -203,7 +205,7 @@ namespace Obritia.BelnoVio
             // DataStatistics
             this.LoadOverviewData();
 
-            await TaskEx.Run(()=>{
+            await Task.Run(()=>{
                 using (var db = new ObritiaNoteDataContext(ObritiaNoteDataContext.ConnectionString))
                 {
                     lastNotes =
@@ -234,7 +236,7 @@ namespace Obritia.BelnoVio
         private async void LoadTags()
         {
             List<TagsViewModel>   tagsInfo = new List<TagsViewModel>();
-            await TaskEx.Run(()=>{
+            await Task.Run(()=>{
                 using (var db = new ObritiaNoteDataContext(ObritiaNoteDataContext.ConnectionString))
                 {
                     var tagsDictionary = new  Dictionary<string , int>();
@@ -286,10 +288,10 @@ namespace Obritia.BelnoVio
             Dictionary<string , List<string>>    parentChildCategoryMapping = new Dictionary<string , List<string>>();
             List<NoteCategoryViewModel>          categories                 = null;
 
-            await TaskEx.Run(()=>{
+            await Task.Run(()=>{
                 using (var db = new ObritiaNoteDataContext(ObritiaNoteDataContext.ConnectionString))
                 {
-                    var parentCategoriesArr = db.ParentCategories.Where(c => !(c.Deleted ?? false)).ToArray();
+                    var parentCategoriesArr = db.NoteCategories.Where(c => c.ParentId == "" && c.SyncOperation != (int)SyncOperationTypes.Delete).ToArray();
 
                     // add parents to dictionary for traverse purpose
                     foreach(var pc in parentCategoriesArr)
@@ -300,7 +302,7 @@ namespace Obritia.BelnoVio
                     foreach(var pc in parentCategoriesArr)
                     {
                         // Runs one child query for each parent.
-                        var childCategories = db.ChildCategories.Where(c => c.ParentCategoryId == pc.Id && !(c.Deleted ?? false)).ToArray();
+                        var childCategories = db.NoteCategories.Where(c => c.ParentId == pc.Id && c.SyncOperation != (int)SyncOperationTypes.Delete).ToArray();
                         foreach(var subc in childCategories)
                         {
                             parentChildCategoryMapping[pc.Id].Add(subc.Id);
@@ -309,8 +311,8 @@ namespace Obritia.BelnoVio
 
                     // Children whose parent is deleted or absent are included here. They never
                     // reach the UI, because the output below is driven by the mapping.
-                    categories        =   db.ParentCategories.Where(c=> !(c.Deleted ?? false)).Select(p=>p.ToNoteCategoryViewModel())
-                                                        .Concat(db.ChildCategories.Where(c=>!(c.Deleted ?? false)).Select(p=>p.ToNoteCategoryViewModel())).ToList();
+                    categories        =   db.NoteCategories.Where(c=> c.ParentId == "" && c.SyncOperation != (int)SyncOperationTypes.Delete).ToList().Select(ViewModelDataAdapter.ToCategoryViewModel)
+                                                        .Concat(db.NoteCategories.Where(c=> c.ParentId != "" && c.SyncOperation != (int)SyncOperationTypes.Delete).ToList().Select(ViewModelDataAdapter.ToCategoryViewModel)).ToList();
                 };
             });
 
@@ -357,7 +359,7 @@ namespace Obritia.BelnoVio
             var    recycledNotesCount  = 0;
             // This method is called from navigation, InitUIData and RemoveNote. Each call posts
             // its own update, so the last one to finish sets the shown counts.
-            await TaskEx.Run(()=>{
+            await Task.Run(()=>{
                 using (var db = new ObritiaNoteDataContext(ObritiaNoteDataContext.ConnectionString))
                 {
                     unSyncNotesCount   =    (from n in db.NoteItems where n.Deleted != true && n.SyncOperation != 0 select n).Count();

@@ -1,4 +1,5 @@
 using System;
+using Obritia.Models.SyncModels;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
@@ -419,7 +420,7 @@ namespace Obritia.BelnoVio
 
                 #endregion
 
-                if (_obritiaConfigs.ConfigsData.ViewMode == NoteContentViewMode.Original)
+                if (_obritiaConfigs.ConfigsData.ViewMode == NoteContentViewMode.WebBrowserViewMode)
                 {
                     //集成扩展unicode成HTML code处理
                     var browserExtendedString = TextHelper.ConvertExtendedASCII(noteContentViewModel.Content);
@@ -431,7 +432,7 @@ namespace Obritia.BelnoVio
                         this.TagsViewTextBlock.Text = tagsInfo.ToString();
                     }); 
                 }  
-                else if(_obritiaConfigs.ConfigsData.ViewMode == NoteContentViewMode.TextView)
+                else if(_obritiaConfigs.ConfigsData.ViewMode == NoteContentViewMode.SimpleTextViewMode)
                 {
                     var simpleModeData = ObritiaSimpleTextViewModeParser.ParseHtmlToSimpleViewMode(noteContentViewModel.Content);
                     Dispatcher.BeginInvoke(() =>
@@ -485,7 +486,7 @@ namespace Obritia.BelnoVio
                     if(curNote != null)
                     {
                         curNote.Deleted = true;
-                        curNote.SyncOperation = (int) DataSyncOperation.DeleteNote;
+                        curNote.SyncOperation = (int) SyncOperationTypes.Delete;
                     }
 
                     nd.SubmitChanges();

@@ -17,7 +17,7 @@ namespace Obritia.Models.Adapter
         /// Builds the list-row model. noteItem and its ContentSummary must not be null, since
         /// Length is read for notes that are not encrypted.
         /// </summary>
-        public static NoteItemViewModel ToNoteItemViewModel(NoteItem noteItem)
+        public static NoteItemViewModel ToNoteItemViewModel(this NoteItem noteItem)
         {
 
             // Encrypted notes show a fixed placeholder instead of their summary, and an empty

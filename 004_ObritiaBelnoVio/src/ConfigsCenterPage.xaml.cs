@@ -74,7 +74,7 @@ namespace Obritia.BelnoVio
                     new NoteViewModeModel()
                     {
                         ModeTitle = "浏览器阅读模式",
-                        ViewMode = NoteContentViewMode.Browser
+                        ViewMode = NoteContentViewMode.WebBrowserViewMode
                     }
                 );
 
@@ -83,7 +83,7 @@ namespace Obritia.BelnoVio
                     new NoteViewModeModel()
                     {
                         ModeTitle = "简单文本阅读模式",
-                        ViewMode = NoteContentViewMode.SimpleText
+                        ViewMode = NoteContentViewMode.SimpleTextViewMode
                     }
                 );
         }
@@ -99,7 +99,7 @@ namespace Obritia.BelnoVio
             _curPageState.IsLoaded = true;
 
             // Any stored mode other than Browser selects the simple text item.
-            if (_obritiaConfigs.ConfigsData.ViewMode == NoteContentViewMode.Browser)
+            if (_obritiaConfigs.ConfigsData.ViewMode == NoteContentViewMode.WebBrowserViewMode)
                 ViewModeSelector.SelectedIndex = 0;
             else
                 ViewModeSelector.SelectedIndex = 1;
