@@ -243,6 +243,7 @@ namespace System.Data.Linq
         private readonly List<KeyValuePair<string, FieldInfo>> _columns = new List<KeyValuePair<string, FieldInfo>>();
         private readonly List<KeyValuePair<AssociationAttribute, FieldInfo>> _associations = new List<KeyValuePair<AssociationAttribute, FieldInfo>>();
         private string _keyColumn;
+        private FieldInfo _keyField;
 
         public string TableName { get; private set; }
 
@@ -271,7 +272,11 @@ namespace System.Data.Linq
                 if (column != null)
                 {
                     _columns.Add(new KeyValuePair<string, FieldInfo>(property.Name, StorageOf(column.Storage, property.Name)));
-                    if (column.IsPrimaryKey && _keyColumn == null) _keyColumn = property.Name;
+                    if (column.IsPrimaryKey && _keyColumn == null)
+                    {
+                        _keyColumn = property.Name;
+                        _keyField = _columns[_columns.Count - 1].Value;
+                    }
                 }
                 var association = property.GetCustomAttribute<AssociationAttribute>();
                 if (association != null)
@@ -307,7 +312,7 @@ namespace System.Data.Linq
 
         public string KeyOf(object entity)
         {
-            return KeyOf(ToRow(entity));
+            return (string)_keyField.GetValue(entity);
         }
 
         public string IdentityOf(string key)
