@@ -77,9 +77,7 @@ namespace Obritia.Network.NetworkCommunicator
                 {
                     errorEventArgs.Message = webException.Message;
                     errorEventArgs.WebExceptionStatus = webException.Status;
-                    var errorResponse = webException.Response as HttpWebResponse;
-                    if (errorResponse != null)
-                        errorEventArgs.StatusCode = errorResponse.StatusCode;
+                    errorEventArgs.StatusCode = StatusCodeOf(webException, errorEventArgs.StatusCode);
                     OnNetworkCommunicationCompleted(errorEventArgs);
                 }
                 catch (Exception exception)

@@ -118,8 +118,7 @@ namespace Obritia.Network.NetworkCommunicator
                         catch (WebException webException)
                         {
                             errorEventArgs.Message = webException.Message;
-                            var errorResponse = webException.Response as HttpWebResponse;
-                            errorEventArgs.StatusCode = errorResponse != null ? errorResponse.StatusCode : HttpStatusCode.BadRequest;
+                            errorEventArgs.StatusCode = StatusCodeOf(webException, HttpStatusCode.BadRequest);
                             errorEventArgs.WebExceptionStatus = webException.Status;
                             errorEventArgs.Success = false;
                             OnNetworkCommunicationCompleted(errorEventArgs);

@@ -106,6 +106,15 @@ namespace Obritia.Network.NetworkCommunicator
         /// </summary>
         protected abstract void BeginNetworkCommunication();
 
+        /// <summary>
+        /// The status code of the server's refusal carried by a WebException, else the fallback.
+        /// </summary>
+        protected static HttpStatusCode StatusCodeOf(WebException webException, HttpStatusCode fallback)
+        {
+            var errorResponse = webException.Response as HttpWebResponse;
+            return errorResponse != null ? errorResponse.StatusCode : fallback;
+        }
+
         #endregion
     }
 
