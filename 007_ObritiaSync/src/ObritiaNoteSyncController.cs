@@ -139,7 +139,8 @@ namespace Obritia.Sync {
             }
 
             // IsSyncing is cleared at once, while steps already running only see _stopSynchronize
-            // at their next check.
+            // at their next check: each loop ends before its next request, and each step returns
+            // before the next step.
             _stopSynchronize = true;
             IsSyncing = false;
         }
@@ -349,7 +350,7 @@ namespace Obritia.Sync {
                 ObritiaNoteDataContext.SetFree();
                 if (localCategories.Count > 0) {
                     var deleteCategories = new Queue<NoteCategory>(localCategories);
-                    while (deleteCategories.Count > 0) {
+                    while (deleteCategories.Count > 0 && !_stopSynchronize) {
 
                         var deleteCategory = deleteCategories.Dequeue();
 
@@ -369,10 +370,6 @@ namespace Obritia.Sync {
                                     ObritiaNoteDataContext.WaitFree();
                                     datacontext.SubmitChanges();
                                     ObritiaNoteDataContext.SetFree();
-
-                                    if (_stopSynchronize) {
-                                        return;
-                                    }
                                 }
                                 // Set runs on failure too, so the loop moves on to the next
                                 // category. A failed item keeps SyncOperation 3 and is picked up
@@ -396,7 +393,7 @@ namespace Obritia.Sync {
                 ObritiaNoteDataContext.SetFree();
                 if (localCategories.Count > 0) {
                     var modifiedCategories = new Queue<NoteCategory>(localCategories);
-                    while (modifiedCategories.Count > 0) {
+                    while (modifiedCategories.Count > 0 && !_stopSynchronize) {
 
                         var modifiedCategory = modifiedCategories.Dequeue();
 
@@ -424,10 +421,6 @@ namespace Obritia.Sync {
                                     ObritiaNoteDataContext.WaitFree();
                                     datacontext.SubmitChanges();
                                     ObritiaNoteDataContext.SetFree();
-
-                                    if (_stopSynchronize) {
-                                        return;
-                                    }
                                 }
                                 autoEvent.Set();
                             };
@@ -486,7 +479,7 @@ namespace Obritia.Sync {
                 // kept separate only to label the progress event.
                 cloudNewNotes.AddRange(cloudModifiedNotes);
                 var cloudNewNotesWaitForDownloading = new Queue<GetNoteMetadataModel>(cloudNewNotes);
-                while (cloudNewNotesWaitForDownloading.Count > 0) {
+                while (cloudNewNotesWaitForDownloading.Count > 0 && !_stopSynchronize) {
                     var curNote = cloudNewNotesWaitForDownloading.Dequeue();
                     var networkHelper = new ObritiaDataRequestCommunicator(AuthToken, string.Format(ObritiaUrl.ObritiaGetNoteUrl, curNote.Id, DateTime.Now.ToFileTime().ToString()));
                     networkHelper.NetworkCommunicationCompletedEvent += (sender, e) =>
@@ -531,10 +524,6 @@ namespace Obritia.Sync {
                                 ObritiaNoteDataContext.WaitFree();
                                 datacontext.SubmitChanges();
                                 ObritiaNoteDataContext.SetFree();
-
-                                if (_stopSynchronize) {
-                                    return;
-                                }
 
                                 // The type is Modify if the note came from the version-changed
                                 // list and Create if it was new.
@@ -591,7 +580,7 @@ namespace Obritia.Sync {
                 ObritiaNoteDataContext.SetFree();
                 if (localNotes.Count > 0) {
                     var localNewNotes = new Queue<NoteItem>(localNotes);
-                    while (localNewNotes.Count > 0) {
+                    while (localNewNotes.Count > 0 && !_stopSynchronize) {
                         var curNewNote = localNewNotes.Dequeue();
                         var networkHelper = new ObritiaDataUploadCommunicator(AuthToken, ObritiaUrl.ObritiaCreateNoteUrl) {
                             Data = curNewNote.ToCreateNoteModelBytes(),
@@ -629,13 +618,9 @@ namespace Obritia.Sync {
                                     datacontext.DeleteNote(curNewNote);
                                     datacontext.SubmitChanges();
 
-                                    if (_stopSynchronize) {
-                                        return;
-                                    }
-
                                     var attachmentsWaitForUploading = new Queue<NoteAttachment>(noteAttachments);
                                     var uploadWaitEvent = new AutoResetEvent(false);
-                                    while (attachmentsWaitForUploading.Count > 0) {
+                                    while (attachmentsWaitForUploading.Count > 0 && !_stopSynchronize) {
                                         var curAttachment = attachmentsWaitForUploading.Dequeue();
                                         var attachmentHelper = new ObritiaDataUploadCommunicator(AuthToken, ObritiaUrl.ObritiaCreateNoteAttachmentUrl) {
                                             UploadMode = ObritiaDataUploadMode.AttachmentUploadMode,
@@ -659,10 +644,6 @@ namespace Obritia.Sync {
                                                 ObritiaNoteDataContext.WaitFree();
                                                 datacontext.SubmitChanges();
                                                 ObritiaNoteDataContext.SetFree();
-
-                                                if (_stopSynchronize) {
-                                                    return;
-                                                }
                                             }
                                             uploadWaitEvent.Set();
                                         };
@@ -691,7 +672,7 @@ namespace Obritia.Sync {
                 if (localNotes.Count > 0) {
 
                     var localModifiedNotes = new Queue<NoteItem>(localNotes);
-                    while (localModifiedNotes.Count > 0) {
+                    while (localModifiedNotes.Count > 0 && !_stopSynchronize) {
                         var curModifiedNote = localModifiedNotes.Dequeue();
                         var networkHelper = new ObritiaDataUploadCommunicator(
                             AuthToken, 
@@ -729,9 +710,6 @@ namespace Obritia.Sync {
                                     ObritiaNoteDataContext.WaitFree();
                                     datacontext.SubmitChanges();
                                     ObritiaNoteDataContext.SetFree();
-                                }
-                                if (_stopSynchronize) {
-                                    return;
                                 }
                             }
                             autoEvent.Set();
@@ -776,7 +754,7 @@ namespace Obritia.Sync {
                 }
 
                 var autoEvent = new AutoResetEvent(false);
-                while (localNewAttachments.Count > 0) {
+                while (localNewAttachments.Count > 0 && !_stopSynchronize) {
                     var curAttachment = localNewAttachments.Dequeue();
                     var networkHelper = new ObritiaDataUploadCommunicator(AuthToken, ObritiaUrl.ObritiaCreateNoteAttachmentUrl) {
                         UploadMode = ObritiaDataUploadMode.AttachmentUploadMode,
@@ -801,10 +779,6 @@ namespace Obritia.Sync {
                                 ObritiaNoteDataContext.WaitFree();
                                 datacontext.SubmitChanges();
                                 ObritiaNoteDataContext.SetFree();
-
-                                if (_stopSynchronize) {
-                                    return;
-                                }
                             }
 
                             autoEvent.Set();
@@ -818,7 +792,7 @@ namespace Obritia.Sync {
                 }
 
                 #region Delete Attachments
-                while (localDeleteAttachments.Count > 0) {
+                while (localDeleteAttachments.Count > 0 && !_stopSynchronize) {
                     var curDeleteAttach = localDeleteAttachments.Dequeue();
                     var networkHelper = new ObritiaDataRequestCommunicator(
                         AuthToken,
@@ -841,10 +815,6 @@ namespace Obritia.Sync {
                                     ObritiaNoteDataContext.WaitFree();
                                     datacontext.SubmitChanges();
                                     ObritiaNoteDataContext.SetFree();
-
-                                    if (_stopSynchronize) {
-                                        return;
-                                    }
                                 }
                             }
                             autoEvent.Set();

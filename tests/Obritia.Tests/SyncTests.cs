@@ -146,6 +146,66 @@ namespace Obritia.Tests
         }
 
         [Fact]
+        public void StaleVersionLeavesNoteEditedAndServerDeletedNoteGoesToDefaultCategory()
+        {
+            var category = Server<GetCategoryModel>("POST", ObritiaUrl.ObritiaCreateNoteCategoryUrl, new CreateCategoryModel { Name = "work", AccessLevel = "private" });
+            var stale = Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "s", Content = "old" });
+            var deleted = Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "d", CategoryId = category.Id, Content = "x" });
+            TestServer.Sync(_user.Token);
+            new ObritiaNoteWriter().UpdateNote(new NoteContentViewModel { Id = stale.Id, Title = "mine", Content = "local" });
+            deleted.Deleted = true;
+            Server<GetNoteModel>("POST", string.Format(ObritiaUrl.ObritiaUpdateNoteUrl, deleted.Id), deleted, "If-Match", "\"version:" + deleted.Version + "\"", "X-Update-Control", "skip-content");
+            // Another device edits the note after this sync has read the versions.
+            EventHandler<SyncInProgressEventArgs> edit = (sender, e) =>
+            {
+                var current = ServerNote(stale.Id);
+                current.Title = "theirs";
+                Server<GetNoteModel>("POST", string.Format(ObritiaUrl.ObritiaUpdateNoteUrl, stale.Id), current, "If-Match", "\"version:" + current.Version + "\"");
+            };
+            ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent += edit;
+            try
+            {
+                TestServer.Sync(_user.Token);
+            }
+            finally
+            {
+                ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent -= edit;
+            }
+            Assert.Equal("theirs", ServerNote(stale.Id).Title);
+            using (var db = _store.Open())
+            {
+                var local = db.NoteItems.Single(n => n.Id == stale.Id);
+                Assert.Equal("mine", local.Title);
+                Assert.Equal((int)SyncOperationTypes.Update, local.SyncOperation);
+                var moved = db.NoteItems.Single(n => n.Id == deleted.Id);
+                Assert.True(moved.Deleted);
+                Assert.Equal("default", moved.NoteCategory.Type);
+                Assert.Equal("private", moved.NoteCategory.AccessLevel);
+            }
+        }
+
+        [Fact]
+        public void EncryptedNoteSendsItsPassword()
+        {
+            TestServer.Sync(_user.Token);
+            new ObritiaNoteWriter().CreateNote(new NoteContentViewModel { Title = "s", Content = "secret", Encrypted = true, Password = "pw", Tags = new List<string>() });
+            TestServer.Sync(_user.Token);
+            var id = Server<GetNotesMetadataCategoriesModel>("GET", string.Format(ObritiaUrl.ObritiaGetAllNotesMetadataCategoriesUrl, 1)).Metadata.Single().Id;
+            var url = string.Format(ObritiaUrl.ObritiaGetNoteUrl, id, 1);
+            Assert.Equal("secret", Server<GetNoteModel>("GET", url, null, "X-Note-Password", "pw").Content);
+            using (var db = _store.Open())
+            {
+                var local = db.NoteItems.Single(n => n.Id == id);
+                local.Password = "new";
+                local.SyncOperation = (int)SyncOperationTypes.Update;
+                db.SubmitChanges();
+            }
+            TestServer.Sync(_user.Token);
+            Assert.Contains("secret", Server<GetNoteModel>("GET", url, null, "X-Note-Password", "new").Content);
+            Assert.Throws<InvalidOperationException>(() => Server<GetNoteModel>("GET", url, null, "X-Note-Password", "pw"));
+        }
+
+        [Fact]
         public void UploadsLocalAttachmentAndKeepsEditConflictAsCopy()
         {
             var note = Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "n", Content = "server" });
@@ -210,6 +270,34 @@ namespace Obritia.Tests
             }
             Assert.Equal(1, completed);
             Assert.False(controller.IsSyncing);
+        }
+
+        [Fact]
+        public void StopSyncStopsBeforeTheNextStep()
+        {
+            Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "a", Content = "a" });
+            Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "b", Content = "b" });
+            TestServer.Sync(_user.Token);
+            new ObritiaNoteWriter().CreateNote(new NoteContentViewModel { Title = "offline", Content = "c", Tags = new List<string>() });
+            Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "c", Content = "c" });
+            Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "d", Content = "d" });
+            var controller = ObritiaNoteSyncController.Instance;
+            EventHandler<SyncInProgressEventArgs> stop = (sender, e) => controller.StopSync();
+            controller.NotesSyncInProgressEvent += stop;
+            try
+            {
+                TestServer.Sync(_user.Token);
+            }
+            finally
+            {
+                controller.NotesSyncInProgressEvent -= stop;
+            }
+            Assert.False(controller.IsSyncing);
+            using (var db = _store.Open())
+            {
+                Assert.Equal(4, db.NoteItems.Count());
+                Assert.Equal((int)SyncOperationTypes.Create, db.NoteItems.Single(n => n.Title == "offline").SyncOperation);
+            }
         }
     }
 }
