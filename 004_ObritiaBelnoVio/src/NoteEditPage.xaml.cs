@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Obritia.Common;
 using Obritia.DataViewer;
+using Obritia.Models;
 using Obritia.Models.ViewModels;
-using Obritia.Utilities;
 
 namespace Obritia.BelnoVio
 {
@@ -21,6 +24,9 @@ namespace Obritia.BelnoVio
 
         // 正在编辑的笔记；新建时为null
         private string _editNoteId;
+
+        // 正在编辑的笔记的图片标签，保存时写回
+        private string _editNoteImages = string.Empty;
 
         public NoteEditPage()
         {
@@ -50,22 +56,27 @@ namespace Obritia.BelnoVio
             if (note != null)
             {
                 TitleTextBox.Text = note.Title;
-                ContentTextBox.Text = note.Content.RemoveHtmlTag();
+                // 每段一行，实体已解码
+                ContentTextBox.Text = string.Join("\r", ObritiaSimpleTextViewModeParser.ParseHtmlToSimpleViewMode(note.Content).SelectMany(block => block.ContentCollection));
+                _editNoteImages = string.Concat(Regex.Matches(note.Content ?? string.Empty, @"<img\b[^>]*>", RegexOptions.IgnoreCase).Cast<Match>().Select(image => image.Value));
             }
         }
 
         private void AppBarSaveNoteClick(object sender, EventArgs e)
         {
             var writer = new ObritiaNoteWriter();
+            // 每行一段，文字经HTML编码；编辑时原有图片写在文字之后
+            var content = string.Concat(ContentTextBox.Text.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None)
+                                                           .Select(line => "<p>" + WebUtility.HtmlEncode(line) + "</p>")) + _editNoteImages;
             if (_editNoteId != null)
             {
-                writer.UpdateNote(new NoteContentViewModel { Id = _editNoteId, Title = TitleTextBox.Text, Content = ContentTextBox.Text });
+                writer.UpdateNote(new NoteContentViewModel { Id = _editNoteId, Title = TitleTextBox.Text, Content = content });
             }
             else
             {
                 string categoryId;
                 NavigationContext.QueryString.TryGetValue("CategoryId", out categoryId);
-                writer.CreateNote(new NoteContentViewModel { CategoryId = categoryId, Title = TitleTextBox.Text, Content = ContentTextBox.Text, Tags = new List<string>() });
+                writer.CreateNote(new NoteContentViewModel { CategoryId = categoryId, Title = TitleTextBox.Text, Content = content, Tags = new List<string>() });
             }
 
             PhoneApplicationService.Current.State["ReloadNotes"] = true;
