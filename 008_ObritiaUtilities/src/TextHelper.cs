@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -10,6 +11,9 @@ namespace Obritia.Utilities
     public static class TextHelper
     {
         private static readonly Regex HtmlTag = new Regex("<[^>]*>");
+        // 段落与换行标签（同ObritiaSimpleTextViewModeParser的分块）
+        private static readonly Regex BlockBreak = new Regex(@"<\s*/?\s*(?:p|div)\b[^>]*>|<\s*br\s*/?\s*>", RegexOptions.IgnoreCase);
+        private static readonly Regex LineBreaks = new Regex(@"\s*\n\s*");
 
         /// <summary>
         /// In every match of pattern, the value that follows attributeStart (up to its closing
@@ -45,11 +49,12 @@ namespace Obritia.Utilities
         }
 
         /// <summary>
-        /// 去除HTML标签后的前length个字符，不足则返回全部
+        /// 去除HTML标签、解码实体后的前length个字符，不足则返回全部；段落与换行之间留一个空格
         /// </summary>
         public static string SubstringNoHtml(this string html, int length)
         {
-            var text = html.RemoveHtmlTag();
+            var text = BlockBreak.Replace(html ?? string.Empty, "\n").RemoveHtmlTag();
+            text = LineBreaks.Replace(WebUtility.HtmlDecode(text), " ").Trim();
             return text.Length > length ? text.Substring(0, length) : text;
         }
 

@@ -85,11 +85,12 @@ namespace Obritia.Tests
             var work = TestServer.Send<GetCategoryModel>("POST", ObritiaUrl.ObritiaCreateNoteCategoryUrl, user.Token, new CreateCategoryModel { Name = "work", AccessLevel = "private" });
             TestServer.Sync(user.Token);
             var writer = new ObritiaNoteWriter();
-            var inCategory = writer.CreateNote(new NoteContentViewModel { Title = "mine", Content = "<p>body</p>", CategoryId = work.Id });
+            var inCategory = writer.CreateNote(new NoteContentViewModel { Title = "mine", Content = "<p>eggs &amp; bread</p><p>a &lt; b</p>", CategoryId = work.Id });
             var loose = writer.CreateNote(new NoteContentViewModel { Title = "loose", Content = "x" });
             using (var db = _store.Open())
             {
                 Assert.Equal(work.Id, db.NoteItems.Single(n => n.Id == inCategory).CategoryId);
+                Assert.Equal("eggs & bread a < b", db.NoteItems.Single(n => n.Id == inCategory).ContentSummary);
                 Assert.Equal("default", db.NoteItems.Single(n => n.Id == loose).NoteCategory.Type);
                 Assert.All(db.NoteItems, n => Assert.Equal((int)SyncOperationTypes.Create, n.SyncOperation));
             }
