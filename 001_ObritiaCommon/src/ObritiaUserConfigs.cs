@@ -31,9 +31,10 @@ namespace Obritia.Common
                 if (string.IsNullOrEmpty(value) || string.IsNullOrWhiteSpace(value))
                 { throw new ArgumentNullException(); }
 
-                // Only a changed id is persisted. _userId must be assigned before
-                // InitConfigsEnvironment, which builds its paths from CurUserId.
-                if (_userId != value)
+                // Only a changed id, or one whose stored file ClearUserConfigs removed, is
+                // persisted. _userId must be assigned before InitConfigsEnvironment, which builds
+                // its paths from CurUserId.
+                if (_userId != value || LoadCurUserId() != value)
                 {
                     _userId = value;
                     SaveCurUserId(value);
@@ -127,12 +128,13 @@ namespace Obritia.Common
 
                 var filePath = Path.Combine(ConfigsMainDir, UserIdFileName);
 
-                // FileMode.Create truncates any previous id.
+                // FileMode.Create truncates any previous id. The id is written as JSON, the form
+                // LoadCurUserId parses.
                 using (var file = store.OpenFile(filePath, FileMode.Create))
                 {
                     using (var writer = new StreamWriter(file))
                     {
-                        writer.Write(userId);
+                        writer.Write(ObritiaJsonDataAdapter.ConvertEntityToJsonString(userId));
                     }
                 }
             }
@@ -229,7 +231,7 @@ namespace Obritia.Common
             }
 
             // Only the stored file is removed; the in-memory CurUserId is kept, so the next start
-            // finds no current user.
+            // finds no current user unless the id is set again.
             var curUserFilePath = Path.Combine(ConfigsMainDir, UserIdFileName);
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
             {

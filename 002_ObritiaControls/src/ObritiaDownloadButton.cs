@@ -50,8 +50,9 @@ namespace Obritia.Controls
                                                    };
             _client.OpenReadCompleted += (sender, e) =>
                                              {
-                                                 // Cleared before the checks, so a failed or empty
-                                                 // download leaves the tile ready for another tap.
+                                                 // Cleared before the checks, so a failed, empty or
+                                                 // cancelled download leaves the tile ready for
+                                                 // another tap.
                                                  IsBusy = false;
                                                  // Error is tested before Result is read. An empty
                                                  // response body also counts as a failure, so nothing
@@ -59,6 +60,8 @@ namespace Obritia.Controls
                                                  if (e.Error != null || e.Result == null || e.Result.Length == 0)
                                                  {
                                                      DownloadStatusTextBlock.Text = "下载失败";
+                                                     StartDownload.Visibility = System.Windows.Visibility.Visible;
+                                                     CancelDownload.Visibility = System.Windows.Visibility.Collapsed;
                                                      return;
                                                  }
 
@@ -131,6 +134,9 @@ namespace Obritia.Controls
                                         new PropertyMetadata(string.Empty, (d, e) =>
                                                                                {
                                                                                    var obritiaDownloadBtn = d as ObritiaDownloadButton;
+                                                                                   // A new Url counts as saved only when its file is stored.
+                                                                                   if (obritiaDownloadBtn != null)
+                                                                                       obritiaDownloadBtn.IsSaveCompleted = false;
                                                                                    // SaveFilePath is checked here rather than the new
                                                                                    // Url. With an empty SaveFilePath, the stored name
                                                                                    // is derived from Url, so this check follows the Url
@@ -352,8 +358,9 @@ namespace Obritia.Controls
             {
                 if (IsBusy)
                 {
+                    // IsBusy stays set until the cancelled request completes, so a tap meanwhile
+                    // does not start a request on the still-busy client.
                     _client.CancelAsync();
-                    IsBusy = false;
                     StartDownload.Visibility = System.Windows.Visibility.Visible;
                     CancelDownload.Visibility = System.Windows.Visibility.Collapsed;
                 }

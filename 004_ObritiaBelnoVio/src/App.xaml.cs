@@ -171,9 +171,9 @@ namespace Obritia.BelnoVio
             }
 
             // The exception is stored before navigating so ExceptionPage can read it when it
-            // loads.
+            // loads. RootFrame is used because RootVisual is set only after the first navigation.
             ExceptionPage.Exception = e.ExceptionObject;
-            (RootVisual as PhoneApplicationFrame).Source = new Uri("/ExceptionPage.xaml", UriKind.Relative);
+            RootFrame.Source = new Uri("/ExceptionPage.xaml", UriKind.Relative);
         }
 
         /// <summary>

@@ -312,8 +312,8 @@ namespace Obritia.BelnoVio
         }
         private async void LoadMoreNotes(int skip, int take)
         {
-            // A call made while a load is running is dropped rather than queued, and that includes
-            // the reload after Clear in OnNavigatedTo.
+            // A call made while a load is running is dropped rather than queued. A reload dropped
+            // that way is taken up by the running load, which then starts from the first page.
             if (!this._curPageState.IsLoadingMore)
             {
                 this._curPageState.IsLoadingMore = true;
@@ -327,6 +327,9 @@ namespace Obritia.BelnoVio
                 // The query runs on a worker thread and reads LoadType and LoadParam there. The
                 // await resumes on the UI thread, where the bound LastNotes collection is updated.
                 List<NoteItemViewModel> notes = await Task.Run(() => LoadCurCategoryNotes(skip, take));
+                // The list was cleared for a reload during this load, so the first page is read.
+                if (skip > 0 && this._curPageState.LastNotes.Count == 0)
+                    notes = await Task.Run(() => LoadCurCategoryNotes(0, take));
 
                 if (notes.Count > 0)
                 {

@@ -26,6 +26,9 @@ namespace Obritia.BelnoVio
         private readonly CurPageState _curPageState = new CurPageState();
         private readonly ObritiaUserConfigs _obritiaConfigs = ObritiaUserConfigs.Instance;
         private readonly ObritiaAccountSyncController _obritiaAccountSyncController = ObritiaAccountSyncController.Instance;
+        // The handler this page adds to the account controller singleton, removed when the page
+        // leaves the back stack.
+        private readonly EventHandler<UpdateAccountEventArgs> _accountUpdatedHandler;
 
         public ConfigsCenter()
         {
@@ -38,7 +41,7 @@ namespace Obritia.BelnoVio
             _obritiaAccountSyncController.AuthToken = _obritiaConfigs.ConfigsData.AuthToken;
 
             // 注册同步账户数据的更行完成事件
-            _obritiaAccountSyncController.AccountUpdatedEvent +=
+            _accountUpdatedHandler =
                 (sender, args) =>
                 {
                     // On failure nothing is saved or shown, and the previously loaded metadata
@@ -55,6 +58,7 @@ namespace Obritia.BelnoVio
                         });
                     }
                 };
+            _obritiaAccountSyncController.AccountUpdatedEvent += _accountUpdatedHandler;
 
             _obritiaAccountSyncController.BeginUpdateAccount();
 
@@ -86,6 +90,14 @@ namespace Obritia.BelnoVio
                         ViewMode = NoteContentViewMode.SimpleTextViewMode
                     }
                 );
+        }
+
+        protected override void OnRemovedFromJournal(System.Windows.Navigation.JournalEntryRemovedEventArgs e)
+        {
+            base.OnRemovedFromJournal(e);
+
+            // The page is gone for good, so it stops listening to the account controller.
+            _obritiaAccountSyncController.AccountUpdatedEvent -= _accountUpdatedHandler;
         }
 
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)

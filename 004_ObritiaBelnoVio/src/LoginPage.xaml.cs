@@ -148,9 +148,9 @@ namespace Obritia.BelnoVio
             try
             {
                 var loginUserModel = ObritiaJsonDataAdapter.ConvertDataToEntity<GetUserLoginMetadataModel>(loginResult);
-                // If keep-login is unchecked, a parsed result is not stored and the page stays.
-                // The second navigation then takes the failure branch.
-                if (loginUserModel != null && KeepLoginCheckBox.IsChecked == true && KeepLoginCheckBox.IsChecked.Value)
+                // A parsed result signs the user in. If keep-login is unchecked, the preferences
+                // with the token are not saved, so the next start shows the form again.
+                if (loginUserModel != null)
                 {
                     _obritiaConfigs.ConfigsData.AuthToken = loginUserModel.Token;
                     _obritiaConfigs.ConfigsData.CurrentUserId = loginUserModel.Id;
@@ -159,7 +159,8 @@ namespace Obritia.BelnoVio
                     // the new user.
                     ObritiaNoteDataContext.UserId = _obritiaConfigs.ConfigsData.CurrentUserId;
 
-                    _obritiaConfigs.SaveUserConfigs();
+                    if (KeepLoginCheckBox.IsChecked == true)
+                        _obritiaConfigs.SaveUserConfigs();
                     _curPageState.LoginSuccess = true;
                     NavigationService.Navigate(new Uri("/MainPage.xaml?From=LoginPage", UriKind.Relative));
                 }

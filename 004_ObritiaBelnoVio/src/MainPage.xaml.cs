@@ -43,6 +43,12 @@ namespace Obritia.BelnoVio
 
         private readonly ObritiaCurrentPageState    _curPageState;
         private readonly ObritiaUserConfigs        _obritiaConfigs;
+        // Handlers this page adds to the sync controller singleton, removed when the page leaves
+        // the back stack.
+        private readonly EventHandler<SyncCompletedEventArgs>   _syncCompletedHandler;
+        private readonly EventHandler<SyncInProgressEventArgs>  _syncInProgressHandler;
+        private EventHandler<SyncInProgressEventArgs>           _trayInProgressHandler;
+        private EventHandler<SyncCompletedEventArgs>            _trayCompletedHandler;
         // Constructor
 		public MainPage()
 		{
@@ -53,7 +59,7 @@ namespace Obritia.BelnoVio
 
 			this.DataContext = _curPageState;           
             
-            ObritiaNoteSyncController.Instance.NotesSyncCompletedEvent += (sender , e)=>
+            _syncCompletedHandler = (sender , e)=>
             {
                 InitUIData();
                 if (_obritiaConfigs.ConfigsData.EnableSyncCompletionTips)
@@ -61,35 +67,33 @@ namespace Obritia.BelnoVio
                     var vibrate = VibrateController.Default;
 
                     vibrate.Start(TimeSpan.FromMilliseconds(300));
-                    // Blocks the thread that raised the event for 200 ms between the two 300 ms
-                    // Start calls on the vibration controller.
-                    Thread.Sleep(200);
-                    vibrate.Start(TimeSpan.FromMilliseconds(300));
+                    // The second 300 ms pulse starts 200 ms after the first one ends, on a timer,
+                    // so the thread that raised the event is not blocked.
+                    Task.Delay(500).ContinueWith(t => vibrate.Start(TimeSpan.FromMilliseconds(300)));
                 }
             };
+            ObritiaNoteSyncController.Instance.NotesSyncCompletedEvent += _syncCompletedHandler;
 
-            ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent += (sender , e)=>
+            _syncInProgressHandler = (sender , e)=>
             {
-                // Notes reported during sync are appended only while fewer than 25 are shown,
-                // which matches the first page size. The count is read here, but the add is queued
-                // through the dispatcher.
-                if (this._curPageState.AllNotes.Count < 25)
-                {
-                    var noteItem = e.Item as NoteItem;
-                    if (noteItem == null)
-                        return;
+                var noteItem = e.Item as NoteItem;
+                if (noteItem == null)
+                    return;
 
-                    var noteView = noteItem.ToNoteItemViewModel();
+                var noteView = noteItem.ToNoteItemViewModel();
 
-                    // AllNotes is bound to the list, and this event may arrive off the UI thread,
-                    // so the add is marshalled through the dispatcher.
-                    Dispatcher.BeginInvoke(()=>
-                        {
+                // AllNotes is bound to the list, and this event may arrive off the UI thread,
+                // so the add is marshalled through the dispatcher.
+                Dispatcher.BeginInvoke(()=>
+                    {
+                        // Notes reported during sync are appended only while fewer than 25 are
+                        // shown, which matches the first page size. The count is read here, on the
+                        // UI thread, after the adds queued before this one.
+                        if (this._curPageState.AllNotes.Count < 25)
                             this._curPageState.AllNotes.Add(noteView);
-                        });
-                    
-                }
+                    });
             };
+            ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent += _syncInProgressHandler;
 
             this.Loaded += (sender , e)=>
                 {
@@ -227,9 +231,10 @@ namespace Obritia.BelnoVio
                             {
                                 this._curPageState.AllNotes.Add(note);        
                             }
-            });
-
+            // Cleared only after the refill, so a scroll-triggered load meanwhile is not started
+            // at the old offset.
             this._curPageState.IsLoadingNotes = false;
+            });
                                                         
         }
 
@@ -348,8 +353,8 @@ namespace Obritia.BelnoVio
         }
 
         /// <summary>
-        /// The favourite count has no Deleted filter, so it includes recycled notes. Importance is
-        /// compared as the string "1". The unsynced count excludes deleted notes.
+        /// Importance is compared as the string "1". The unsynced and favourite counts exclude
+        /// deleted notes.
         /// </summary>
         private async void LoadOverviewData()
         {
@@ -364,7 +369,7 @@ namespace Obritia.BelnoVio
                 {
                     unSyncNotesCount   =    (from n in db.NoteItems where n.Deleted != true && n.SyncOperation != 0 select n).Count();
                     encryptedNotesCount =   (from n in db.NoteItems where n.Encrypted == true  && n.Deleted != true select n).Count();
-                    favNotesCount       =   (from n in db.NoteItems where n.Importance == "1"  select n).Count();
+                    favNotesCount       =   (from n in db.NoteItems where n.Importance == "1"  && n.Deleted != true select n).Count();
                     recycledNotesCount  =   (from n in db.NoteItems where           n.Deleted == true select n).Count();
                 };
             });
@@ -503,6 +508,18 @@ namespace Obritia.BelnoVio
                 }
             }
         }
+
+        protected override void OnRemovedFromJournal(JournalEntryRemovedEventArgs e)
+        {
+            base.OnRemovedFromJournal(e);
+
+            // The page is gone for good (back out of it, or removed after logging out), so it
+            // stops listening to the sync controller singleton.
+            ObritiaNoteSyncController.Instance.NotesSyncCompletedEvent -= _syncCompletedHandler;
+            ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent -= _syncInProgressHandler;
+            ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent -= _trayInProgressHandler;
+            ObritiaNoteSyncController.Instance.NotesSyncCompletedEvent -= _trayCompletedHandler;
+        }
 //----------------------------------------------UI Element Event--------------------------------------------------------------
         
         // sync button
@@ -576,21 +593,27 @@ namespace Obritia.BelnoVio
             if (stackPanel == null)
                 return ;
 
+            // Loaded fires again on each return to the page; the tray handlers are added once.
+            if (_trayInProgressHandler != null)
+                return ;
+
             // The tray is shown while sync progress events arrive and collapsed when sync
             // completes. Both updates go through the panel's dispatcher.
-            ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent += (controller , args)=>
+            _trayInProgressHandler = (controller , args)=>
             {
                 stackPanel.Dispatcher.BeginInvoke(()=> { stackPanel.Visibility =  Visibility.Visible;});
             };
+            ObritiaNoteSyncController.Instance.NotesSyncInProgressEvent += _trayInProgressHandler;
 
 
-            ObritiaNoteSyncController.Instance.NotesSyncCompletedEvent += (controller , args)=>{
+            _trayCompletedHandler = (controller , args)=>{
 
                 stackPanel.Dispatcher.BeginInvoke(()=> 
                                         {
                                             stackPanel.Visibility =  Visibility.Collapsed;
                                         });
             };
+            ObritiaNoteSyncController.Instance.NotesSyncCompletedEvent += _trayCompletedHandler;
         }
 
         private void CategoryGridTap(object sender, System.Windows.Input.GestureEventArgs e)

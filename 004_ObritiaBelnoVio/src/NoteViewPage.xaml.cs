@@ -406,8 +406,7 @@ namespace Obritia.BelnoVio
                 if(noteContentViewModel.Tags != null && noteContentViewModel.Tags.Count > 0)
                 {
                     tagsInfo.Append(noteContentViewModel.Tags[0]);
-                    noteContentViewModel.Tags.RemoveAt(0);
-                    foreach(var tag in noteContentViewModel.Tags)
+                    foreach(var tag in noteContentViewModel.Tags.Skip(1))
                     {
                         tagsInfo.Append(", ");
                         tagsInfo.Append(tag);

@@ -137,11 +137,15 @@ namespace Obritia.Sync
                         ObritiaJsonDataAdapter.ConvertDataToEntity<GetAccountMetadataModel>(e.WebRequestData);
                     syncResult.AccountMetadata = metadataModel;
                     // Memory and the saved file take the parsed reply before listeners are told,
-                    // so handlers see the new state.
-                    this.AccountMetadata = metadataModel;
+                    // so handlers see the new state. A failed or unparsable reply keeps the
+                    // previous copy.
+                    if (metadataModel != null)
+                    {
+                        this.AccountMetadata = metadataModel;
 
-                    // save data..
-                    this.SaveAccountData();
+                        // save data..
+                        this.SaveAccountData();
+                    }
 
                     this.OnAccountUpdatedEvent(syncResult);
                 };

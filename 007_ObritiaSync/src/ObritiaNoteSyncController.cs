@@ -78,12 +78,13 @@ namespace Obritia.Sync {
         #endregion
 
         /// <summary>
-        /// Returns false without starting anything if a sync is running or the token is empty.
+        /// Returns false without starting anything if a sync is running or the token is null or
+        /// empty.
         /// Otherwise it fetches all category and note metadata, then runs categories, notes and
         /// attachments in that order, each as the callback of the one before.
         /// </summary>
         public bool BeginSync() {
-            if (IsSyncing || AuthToken == string.Empty) {
+            if (IsSyncing || string.IsNullOrEmpty(AuthToken)) {
                 return false;
             }
 
@@ -138,11 +139,10 @@ namespace Obritia.Sync {
                 return;
             }
 
-            // IsSyncing is cleared at once, while steps already running only see _stopSynchronize
-            // at their next check: each loop ends before its next request, and each step returns
-            // before the next step.
+            // Steps already running see _stopSynchronize at their next check: each loop ends
+            // before its next request, and each step returns before the next step. IsSyncing
+            // stays set until the stopped sync completes, so no second sync starts alongside it.
             _stopSynchronize = true;
-            IsSyncing = false;
         }
 
         #region Helper methods
@@ -650,6 +650,7 @@ namespace Obritia.Sync {
                                         attachmentHelper.BeginCommunication();
                                         uploadWaitEvent.WaitOne();
                                     }
+                                    uploadWaitEvent.Dispose();
                                 }
                                 autoEvent.Set();
                             };
@@ -683,12 +684,10 @@ namespace Obritia.Sync {
                             };
 
                         // The password header is sent only for live, encrypted notes that are not
-                        // marked 3 and have a password. The Base64 value is written back to the
-                        // entity's Password, not only to the header, so the next SubmitChanges
-                        // stores it.
+                        // marked 3 and have a password. Only the header carries the Base64 value;
+                        // the stored password stays as typed, so a retried update encodes it once.
                         if (!curModifiedNote.Deleted && curModifiedNote.SyncOperation != 3 && curModifiedNote.Encrypted && !string.IsNullOrEmpty(curModifiedNote.Password)) {
-                            curModifiedNote.Password = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(curModifiedNote.Password));
-                            var xUpdateControl = string.Format("password={0}", curModifiedNote.Password);
+                            var xUpdateControl = string.Format("password={0}", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(curModifiedNote.Password)));
                             networkHelper.Headers["X-Update-Control"] = xUpdateControl;
                         }
 

@@ -212,8 +212,10 @@ namespace Obritia.Utilities
                                     }
                                     catch (Exception)
                                     {
-                                        //Sometimes bitmap.SetSource doesn't work because of an invalid file. To do this right, we'd want to replace
-                                        //  in the isolated storage with a default, and display a default, but this at least doesn't break it.
+                                        //Sometimes bitmap.SetSource doesn't work because of an invalid file. The cached copy is removed,
+                                        //  so the next load downloads the image again.
+                                        pendingCompletion.Stream.Dispose();
+                                        RemoveCachedImage(pendingCompletion.Uri);
                                     }
                                 }
 
@@ -285,9 +287,23 @@ namespace Obritia.Utilities
                 }
                 catch (Exception)
                 {
+                    // A partly written file would count as cached, so it is removed.
+                    RemoveCachedImage(u);
                     return false;
                 }
 
+            }
+        }
+        /// <summary>
+        /// 删除指定Uri的缓存图片
+        /// </summary>
+        private static void RemoveCachedImage(Uri u)
+        {
+            string path = Path.Combine("Images", GetParsePath(u.ToString()));
+            using (var fs = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                if (fs.FileExists(path))
+                    fs.DeleteFile(path);
             }
         }
         #endregion

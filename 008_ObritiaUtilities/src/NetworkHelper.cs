@@ -44,7 +44,7 @@ namespace Obritia.Utilities
             StringBuilder builder = new StringBuilder();
             foreach (byte b in deviceIdBytes)
             {
-                builder.AppendFormat("{0:X3}", b);
+                builder.AppendFormat("{0:X2}", b);
             }
             return builder.ToString();
         }

@@ -26,7 +26,8 @@ namespace Obritia.Utilities
         }
 
         private static TimeSpan OneDay { get { return DateTime.Now - DateTime.Today; } }
-        private static readonly TimeSpan TwoDay = new TimeSpan(2, 0, 0, 0);
+        // Time since yesterday's midnight, so "昨天" ends at the calendar-day boundary.
+        private static TimeSpan TwoDay { get { return OneDay.Add(new TimeSpan(1, 0, 0, 0)); } }
     }
 
     public static class StreamExtensions

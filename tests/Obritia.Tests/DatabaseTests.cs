@@ -121,23 +121,37 @@ namespace Obritia.Tests
         }
 
         [Fact]
-        public void UserConfigsAreSavedAndCleared()
+        public void UserConfigsAreSavedRestoredAndCleared()
         {
-            ObritiaUserConfigs.CurUserId = _store.UserId;
+            var userId = "u" + _store.UserId;
+            var dir = "Database/" + userId;
+            ObritiaUserConfigs.CurUserId = userId;
             var configs = ObritiaUserConfigs.Instance.ConfigsData;
             configs.AuthToken = "tok";
-            configs.CurrentUserId = _store.UserId;
+            configs.CurrentUserId = userId;
             ObritiaUserConfigs.Instance.SaveUserConfigs();
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
-            using (var reader = new StreamReader(store.OpenFile("Database/" + _store.UserId + "/UserPerference.dat", FileMode.Open)))
+            using (var reader = new StreamReader(store.OpenFile(dir + "/UserPerference.dat", FileMode.Open)))
             {
                 Assert.Contains("\"AuthToken\":\"tok\"", reader.ReadToEnd());
             }
+            // The next start, with no user in memory, restores the stored user and its preferences.
+            typeof(ObritiaUserConfigs).GetField("_userId", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            var restarted = (ObritiaUserConfigs)Activator.CreateInstance(typeof(ObritiaUserConfigs), true);
+            Assert.Equal("tok", restarted.ConfigsData.AuthToken);
+            Assert.Equal(userId, ObritiaUserConfigs.CurUserId);
+
             ObritiaUserConfigs.Instance.ClearUserConfigs();
             Assert.Equal("", ObritiaUserConfigs.Instance.ConfigsData.AuthToken);
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 Assert.False(store.FileExists("Database/CurUser.dat"));
+                // Signing in again as the same user stores the id again.
+                ObritiaUserConfigs.CurUserId = userId;
+                Assert.True(store.FileExists("Database/CurUser.dat"));
+                store.DeleteFile("Database/CurUser.dat");
+                store.DeleteFile(dir + "/UserPerference.dat");
+                store.DeleteDirectory(dir);
             }
         }
 

@@ -24,16 +24,21 @@ namespace Obritia.Tests
             controller.AccountMetadata = new GetAccountMetadataModel { NickName = new string('n', 500) };
             controller.SaveAccountData();
             controller.AuthToken = _user.Token;
-            var args = TestServer.Wait<UpdateAccountEventArgs>(done =>
+            Func<UpdateAccountEventArgs> update = () => TestServer.Wait<UpdateAccountEventArgs>(done =>
             {
                 EventHandler<UpdateAccountEventArgs> handler = null;
                 handler = (sender, e) => { controller.AccountUpdatedEvent -= handler; done(e); };
                 controller.AccountUpdatedEvent += handler;
                 Assert.True(controller.BeginUpdateAccount());
             });
+            var args = update();
             Assert.True(args.Success);
             Assert.Equal(_user.Nickname, args.AccountMetadata.NickName);
             Assert.Equal(_user.TotalQuota, args.AccountMetadata.TotalQuota);
+            // A refused update keeps the stored account.
+            controller.AuthToken = "unknown-token";
+            args = update();
+            Assert.False(args.Success);
             controller.AccountMetadata = null;
             controller.LoadAccountData();
             Assert.Equal(_user.Nickname, controller.AccountMetadata.NickName);

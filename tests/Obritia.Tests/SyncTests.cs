@@ -88,17 +88,21 @@ namespace Obritia.Tests
             TestServer.Sync(_user.Token);
             using (var db = _store.Open())
             {
-                var created = LocalStore.Category("local1");
-                created.SyncOperation = (int)SyncOperationTypes.Create;
-                db.WriteCategory(created);
+                foreach (var id in new[] { "local1", "local2" })
+                {
+                    var created = LocalStore.Category(id);
+                    created.SyncOperation = (int)SyncOperationTypes.Create;
+                    db.WriteCategory(created);
+                }
                 db.SubmitChanges();
             }
             TestServer.Sync(_user.Token);
             var onServer = Server<GetNotesMetadataCategoriesModel>("GET", string.Format(ObritiaUrl.ObritiaGetAllNotesMetadataCategoriesUrl, 1)).Categories;
             var uploaded = onServer.Single(c => c.Name == "clocal1");
+            Assert.Contains(onServer, c => c.Name == "clocal2");
             using (var db = _store.Open())
             {
-                Assert.DoesNotContain(db.NoteCategories, c => c.Id == "local1");
+                Assert.DoesNotContain(db.NoteCategories, c => c.Id.StartsWith("local"));
                 var local = db.NoteCategories.Single(c => c.Id == uploaded.Id);
                 local.Name = "renamed";
                 local.SyncOperation = (int)SyncOperationTypes.Update;
@@ -188,6 +192,16 @@ namespace Obritia.Tests
         public void EncryptedNoteSendsItsPassword()
         {
             TestServer.Sync(_user.Token);
+            // An encrypted note edited here whose update the server refuses on every sync.
+            using (var db = _store.Open())
+            {
+                db.WriteNote(LocalStore.Note("gone", ""));
+                var gone = db.NoteItems.Single(n => n.Id == "gone");
+                gone.Encrypted = true;
+                gone.Password = "kept";
+                gone.SyncOperation = (int)SyncOperationTypes.Update;
+                db.SubmitChanges();
+            }
             new ObritiaNoteWriter().CreateNote(new NoteContentViewModel { Title = "s", Content = "secret", Encrypted = true, Password = "pw", Tags = new List<string>() });
             TestServer.Sync(_user.Token);
             var id = Server<GetNotesMetadataCategoriesModel>("GET", string.Format(ObritiaUrl.ObritiaGetAllNotesMetadataCategoriesUrl, 1)).Metadata.Single().Id;
@@ -203,6 +217,10 @@ namespace Obritia.Tests
             TestServer.Sync(_user.Token);
             Assert.Contains("secret", Server<GetNoteModel>("GET", url, null, "X-Note-Password", "new").Content);
             Assert.Throws<InvalidOperationException>(() => Server<GetNoteModel>("GET", url, null, "X-Note-Password", "pw"));
+            using (var db = _store.Open())
+            {
+                Assert.Equal("kept", db.NoteItems.Single(n => n.Id == "gone").Password);
+            }
         }
 
         [Fact]
@@ -282,7 +300,8 @@ namespace Obritia.Tests
             Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "c", Content = "c" });
             Server<GetNoteModel>("POST", ObritiaUrl.ObritiaCreateNoteUrl, new CreateNoteModel { Title = "d", Content = "d" });
             var controller = ObritiaNoteSyncController.Instance;
-            EventHandler<SyncInProgressEventArgs> stop = (sender, e) => controller.StopSync();
+            var restarted = false;
+            EventHandler<SyncInProgressEventArgs> stop = (sender, e) => { controller.StopSync(); restarted |= controller.BeginSync(); };
             controller.NotesSyncInProgressEvent += stop;
             try
             {
@@ -292,6 +311,7 @@ namespace Obritia.Tests
             {
                 controller.NotesSyncInProgressEvent -= stop;
             }
+            Assert.False(restarted);
             Assert.False(controller.IsSyncing);
             using (var db = _store.Open())
             {

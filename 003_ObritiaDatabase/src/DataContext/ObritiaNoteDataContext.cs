@@ -147,6 +147,11 @@ namespace Obritia.Database.DataContext
             }
             lock (EnvironmentLock)
             {
+                // Checked again under the lock: another context may have created the file since.
+                if (IsDatabaseFileExists())
+                {
+                    return;
+                }
                 // Both directory levels must exist before CreateDatabase writes the file at the
                 // path in the connection string.
                 using (IsolatedStorageFile destination = IsolatedStorageFile.GetUserStoreForApplication())

@@ -45,9 +45,9 @@ namespace Obritia.Models.ModelExtensions
         {
             var hasImageAttachment = false;
             var firstImage = "";
-            // Images are found by a case-sensitive substring in the file name, so "a.JPG" and
-            // "b.jpeg" are not counted.
-            var imageAttachments = getNoteModel.Attachments.Where(a => a.FileName.Contains(".jpg") || a.FileName.Contains(".png"));
+            // Images are found by a substring of the lower-cased file name, so "a.JPG" and
+            // "b.jpeg" count too.
+            var imageAttachments = getNoteModel.Attachments.Where(a => a.FileName.ToLower().Contains(".jpg") || a.FileName.ToLower().Contains(".jpeg") || a.FileName.ToLower().Contains(".png"));
             hasImageAttachment = imageAttachments.Any();
             if (hasImageAttachment)
             {
@@ -277,12 +277,14 @@ namespace Obritia.Models.ModelExtensions
 
 
             var contentNoHtml = createNoteModel.Content;
+            // The plain text is cut separately, as for server notes.
+            var plainText = createNoteModel.Content.RemoveHtmlTag();
 
             System.Text.StringBuilder noteContentIdSb = new StringBuilder();
             int newContentIdNo = 0;
 
             // Same 1000-character cut as above, but chunk ids are not zero-padded ("x_0" up to
-            // "x_9", then "x_10"). ContentNoHTML receives the raw content with its tags.
+            // "x_9", then "x_10"). ContentNoHTML receives the content without its tags.
             while (contentNoHtml.Length > 1000)
             {
                 noteContentIdSb.Clear();
@@ -291,9 +293,10 @@ namespace Obritia.Models.ModelExtensions
                 noteContentIdSb.Append(newContentIdNo.ToString());
 
                 string noHtmlContent = String.Empty;
-                if (contentNoHtml.Length > 1000)
+                if (plainText.Length > 1000)
                 {
-                    noHtmlContent = contentNoHtml.Substring(0, 1000);
+                    noHtmlContent = plainText.Substring(0, 1000);
+                    plainText = plainText.Remove(0, 1000);
                 }
                 string hasImgContent = contentNoHtml.Substring(0, 1000); ;
                 contentNoHtml = contentNoHtml.Remove(0, 1000);
@@ -321,7 +324,7 @@ namespace Obritia.Models.ModelExtensions
                 NoteId = newId,
                 Id = noteContentIdSb.ToString(),
                 Content = contentNoHtml,
-                ContentNoHTML = contentNoHtml
+                ContentNoHTML = plainText
             };
             noteItem.NoteContents.Add(noteContents1);
 

@@ -34,7 +34,8 @@ namespace Obritia.Network.NetworkCommunicator
                 throw new ArgumentNullException(@"Data can not be null");
             if (UploadMode == ObritiaDataUploadMode.AttachmentUploadMode)
             {
-                HttpWebRequester.Headers["Connection"] = @"Keep-Alive";
+                // Connection is a restricted header that the request sets itself; HTTP/1.1 keeps
+                // the connection alive by default.
                 HttpWebRequester.ContentType = @"multipart/form-data; boundary=*****";
             }
 

@@ -47,6 +47,11 @@ namespace Obritia.Network.NetworkCommunicator
         /// </summary>
         protected HttpWebRequest HttpWebRequester;
 
+        /// <summary>
+        /// 当前连接器是否已发出过请求
+        /// </summary>
+        private bool _requestSent;
+
         #endregion
 
         #region Construction
@@ -74,6 +79,10 @@ namespace Obritia.Network.NetworkCommunicator
         /// <param name="e"></param>
         protected void OnNetworkCommunicationCompleted(NetworkEventArgs<TRequestResult> e)
         {
+            // Each communication completes once: a second call, such as a failure reported after
+            // a completion handler threw, is dropped.
+            if (!IsBusy)
+                return;
             IsBusy = false;
             var tempHandler = NetworkCommunicationCompletedEvent;
             tempHandler?.Invoke(this, e);
@@ -89,7 +98,27 @@ namespace Obritia.Network.NetworkCommunicator
                 return false;
 
             IsBusy = true;
-            BeginNetworkCommunication();
+            // A request object is sent only once, so a later communication sends a fresh one with
+            // the same address, method and headers.
+            if (_requestSent)
+            {
+                var spentRequester = HttpWebRequester;
+                HttpWebRequester = (HttpWebRequest) WebRequest.Create(spentRequester.RequestUri);
+                HttpWebRequester.Method = spentRequester.Method;
+                HttpWebRequester.Headers = spentRequester.Headers;
+                HttpWebRequester.AllowReadStreamBuffering = true;
+            }
+            _requestSent = true;
+            try
+            {
+                BeginNetworkCommunication();
+            }
+            catch
+            {
+                // Nothing was started, so the communicator is free again.
+                IsBusy = false;
+                throw;
+            }
             return true;
         }
 
@@ -111,8 +140,11 @@ namespace Obritia.Network.NetworkCommunicator
         /// </summary>
         protected static HttpStatusCode StatusCodeOf(WebException webException, HttpStatusCode fallback)
         {
-            var errorResponse = webException.Response as HttpWebResponse;
-            return errorResponse != null ? errorResponse.StatusCode : fallback;
+            // The error response is disposed once its code is read, which frees its connection.
+            using (var errorResponse = webException.Response as HttpWebResponse)
+            {
+                return errorResponse != null ? errorResponse.StatusCode : fallback;
+            }
         }
 
         #endregion

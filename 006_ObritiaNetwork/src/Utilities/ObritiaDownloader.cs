@@ -108,8 +108,8 @@ namespace Obritia.Network.Utilities
                         progressChanged.Invoke(sender, arg);
                     };
 
-            if (downloadCompleted != null)
-                webClient.OpenReadCompleted += (sender, e) =>
+            // The finished client always leaves the collection, with or without a callback.
+            webClient.OpenReadCompleted += (sender, e) =>
                 {
                     foreach (var pair in _webClients)
                     {
@@ -121,6 +121,8 @@ namespace Obritia.Network.Utilities
                     }
 
                     CurrentDownloadingCounts = _webClients.Count;
+                    if (downloadCompleted == null)
+                        return;
                     var downloadedEvent = new ObritiaDownloaderCompletedEventArgs(e);
                     downloadedEvent.LocalFilePath = "";
 
