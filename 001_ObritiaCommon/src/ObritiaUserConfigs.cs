@@ -70,11 +70,11 @@ namespace Obritia.Common
                 }
 
                 //在该目录下创建文件(如果不存在)
-                var perferenceFilePath=GetUserConfigsFilePath();
+                var preferenceFilePath=GetUserConfigsFilePath();
 
-                if (!store.FileExists(perferenceFilePath)) 
+                if (!store.FileExists(preferenceFilePath)) 
                 { 
-                    using (store.CreateFile(perferenceFilePath))
+                    using (store.CreateFile(preferenceFilePath))
                     {}
                 }
             }
@@ -88,9 +88,9 @@ namespace Obritia.Common
         static string GetUserConfigsFilePath()
         {
             var curUserConfigsDir = Path.Combine(ConfigsMainDir, CurUserId);
-            var perferenceFilePath = Path.Combine(curUserConfigsDir, ConfigsFileName);
+            var preferenceFilePath = Path.Combine(curUserConfigsDir, ConfigsFileName);
 
-            return perferenceFilePath;
+            return preferenceFilePath;
         }
         #endregion
 
@@ -171,7 +171,7 @@ namespace Obritia.Common
         #region Methods about UserConfigs
         #region load
         /// <summary>
-        /// Load User Perference 
+        /// Load User Preference 
         /// </summary>
         static ConfigurationModel LoadUserConfigs()
         {
@@ -198,7 +198,7 @@ namespace Obritia.Common
 
         #region save
         /// <summary>
-        /// Save User Perference 
+        /// Save User Preference 
         /// </summary>
         public void SaveUserConfigs()
         {

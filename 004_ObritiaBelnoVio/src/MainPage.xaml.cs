@@ -107,22 +107,22 @@ namespace Obritia.BelnoVio
 
                     // The inner ScrollViewer exists only after the list's template is applied, so
                     // this lookup is done in Loaded and not in the constructor.
-                    var sobj = VisualElementsHelper.FindVisualChild<ScrollViewer>(LastNotesListBox);
-                    if (sobj == null)
+                    var scrollViewer = VisualElementsHelper.FindVisualChild<ScrollViewer>(LastNotesListBox);
+                    if (scrollViewer == null)
                         return ;
 
-                    var fele = VisualTreeHelper.GetChild(sobj , 0) as FrameworkElement;
-                    if (fele == null)
+                    var templateRoot = VisualTreeHelper.GetChild(scrollViewer , 0) as FrameworkElement;
+                    if (templateRoot == null)
                         return ;
 
                     // The "ScrollStates" group on the template root changes to "NotScrolling" when
                     // a scroll or flick comes to rest. That change is used as the cue to check for
                     // paging.
-                    var visualState = VisualElementsHelper.FindVisualState(  fele ,  "ScrollStates");
+                    var visualState = VisualElementsHelper.FindVisualState(  templateRoot ,  "ScrollStates");
                     if (visualState == null)
                         return ;
 
-                    visualState.CurrentStateChanging +=  new EventHandler<VisualStateChangedEventArgs>((bar , ea)=>
+                    visualState.CurrentStateChanging +=  new EventHandler<VisualStateChangedEventArgs>((stateGroup , ea)=>
                         {
                             if (ea.NewState.Name == "NotScrolling")
                             {
@@ -130,7 +130,7 @@ namespace Obritia.BelnoVio
                                 // content remain below the viewport. For example, with
                                 // ExtentHeight 3000, ViewportHeight 800 and VerticalOffset 1900,
                                 // 1100 is below 1200, so a page is requested.
-                                if ((sobj.ExtentHeight - sobj.VerticalOffset) < (sobj.ViewportHeight * 1.5))
+                                if ((scrollViewer.ExtentHeight - scrollViewer.VerticalOffset) < (scrollViewer.ViewportHeight * 1.5))
                                 {
                                     // The skip value is the number of items already in AllNotes,
                                     // so the page offset counts everything there, including notes

@@ -112,10 +112,10 @@ namespace Obritia.Sync {
                     return;
                 }
                 try {
-                    var cloudCate = allNotesAndCategories.Categories;
+                    var cloudCategories = allNotesAndCategories.Categories;
                     // Notes are synced only after categories, because new notes are stored only
                     // under categories that already exist locally.
-                    SyncCategories(cloudCate, () => {
+                    SyncCategories(cloudCategories, () => {
                         SyncNotes(allNotesAndCategories.Metadata, () => {
                             SyncAttachments();
                         });
@@ -299,7 +299,7 @@ namespace Obritia.Sync {
                     // survives an upload.
                     networkHelper.NetworkCommunicationCompletedEvent += (sender, e) => {   
                         if (e.Success) {
-                            GetCategoryModel uploadedSuccessNcategoryModel = ObritiaJsonDataAdapter.ConvertDataToEntity<GetCategoryModel>(e.WebRequestData);
+                            GetCategoryModel uploadedCategoryModel = ObritiaJsonDataAdapter.ConvertDataToEntity<GetCategoryModel>(e.WebRequestData);
                             localNewCategory.SyncOperation = 0;
 
                             ObritiaNoteDataContext.WaitFree();
@@ -309,11 +309,11 @@ namespace Obritia.Sync {
                             var notes = datacontext.NoteItems.Where(n => n.CategoryId == localNewCategory.Id);
                             ObritiaNoteDataContext.SetFree();
                             foreach (var n in notes) {
-                                n.CategoryId = uploadedSuccessNcategoryModel.Id;
+                                n.CategoryId = uploadedCategoryModel.Id;
                             }
                             // The server copy is inserted and the local row deleted in the same
                             // SubmitChanges.
-                            datacontext.NoteCategories.InsertOnSubmit(uploadedSuccessNcategoryModel.ToNoteCategory());
+                            datacontext.NoteCategories.InsertOnSubmit(uploadedCategoryModel.ToNoteCategory());
                             datacontext.NoteCategories.DeleteOnSubmit(localNewCategory);
                             ObritiaNoteDataContext.WaitFree();
                             datacontext.SubmitChanges();
@@ -599,7 +599,7 @@ namespace Obritia.Sync {
                                     string preNoteId = curNewNote.Id;
                                     string newNoteId = createSuccessModel.Id;
                                     curNewNote.SyncOperation = 0;
-                                    NoteCategory noteCategory = datacontext.NoteCategories.SingleOrDefault(ncate => ncate.Id == createSuccessModel.CategoryId);
+                                    NoteCategory noteCategory = datacontext.NoteCategories.SingleOrDefault(c => c.Id == createSuccessModel.CategoryId);
                                     // If the server copy's category is not present locally, the
                                     // server note is not stored, but the local row is still
                                     // deleted below.

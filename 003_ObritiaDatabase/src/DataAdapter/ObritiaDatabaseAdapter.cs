@@ -35,7 +35,7 @@ namespace Obritia.Database.DataAdapter
         /// </summary>
         /// <param name="category">NoteCategory</param>
         /// <returns>Create category model extract by category</returns>
-        public abstract CreateCategoryModel ExtactDataToNoteCategory(NoteCategory category);
+        public abstract CreateCategoryModel ExtractDataToCreateCategoryModel(NoteCategory category);
 
         /// <summary>
         /// Extract NoteCategory raw bytes data

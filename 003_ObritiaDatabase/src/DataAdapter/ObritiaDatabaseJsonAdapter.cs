@@ -115,7 +115,7 @@ namespace Obritia.Database.DataAdapter
         #endregion
 
 
-        #region Parse Differenct entities from data  格式化数据
+        #region Parse Different entities from data  格式化数据
 
         /// <summary>
         /// Returns null when the bytes decode to JSON null. The string overloads below have no such
@@ -159,7 +159,7 @@ namespace Obritia.Database.DataAdapter
         /// A create payload carries only name, parent and access level. Id, Type, UserId and
         /// Version are not sent.
         /// </summary>
-        public override CreateCategoryModel ExtactDataToNoteCategory(NoteCategory category)
+        public override CreateCategoryModel ExtractDataToCreateCategoryModel(NoteCategory category)
         {
             CreateCategoryModel createCategory = new CreateCategoryModel
             {
@@ -172,7 +172,7 @@ namespace Obritia.Database.DataAdapter
 
         public override byte[] ExtractNoteCategoryToBytes(NoteCategory category)
         {
-            CreateCategoryModel createCategory = ExtactDataToNoteCategory(category);
+            CreateCategoryModel createCategory = ExtractDataToCreateCategoryModel(category);
             string strData = JsonConvert.SerializeObject(createCategory);
             return Encoding.UTF8.GetBytes(strData);
         }
@@ -183,18 +183,18 @@ namespace Obritia.Database.DataAdapter
         /// </summary>
         public override CreateNoteModel ExtractDataToCreateNoteModel(NoteItem noteItem)
         {
-            StringBuilder buidler = new StringBuilder();
+            StringBuilder builder = new StringBuilder();
 
             foreach (NoteContents content in noteItem.NoteContents)
             {
-                buidler.Append(content.Content);
+                builder.Append(content.Content);
             }
 
             CreateNoteModel createNote = new CreateNoteModel()
             {
                 CategoryId = noteItem.CategoryId,
                 CreateTime = noteItem.CreateTime,
-                Content = buidler.ToString(),
+                Content = builder.ToString(),
                 Deleted = noteItem.Deleted,
                 Encrypted = noteItem.Encrypted,
                 Password = noteItem.Password,
@@ -220,11 +220,11 @@ namespace Obritia.Database.DataAdapter
         /// </summary>
         public override GetNoteModel ExtractDataToGetNoteModel(NoteItem noteItem)
         {
-            StringBuilder buidler = new StringBuilder();
+            StringBuilder builder = new StringBuilder();
 
             foreach (NoteContents content in noteItem.NoteContents)
             {
-                buidler.Append(content.Content);
+                builder.Append(content.Content);
             }
             List<GetNoteAttachmentModel> attachs = new List<GetNoteAttachmentModel>();
 
@@ -238,7 +238,7 @@ namespace Obritia.Database.DataAdapter
             GetNoteModel getNote = new GetNoteModel()
             {
                 CategoryId = noteItem.CategoryId,
-                Content = buidler.ToString(),
+                Content = builder.ToString(),
                 CreateTime = noteItem.CreateTime,
                 Deleted = noteItem.Deleted,
                 Encrypted = noteItem.Encrypted,

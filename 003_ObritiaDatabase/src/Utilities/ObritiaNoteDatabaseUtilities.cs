@@ -62,10 +62,10 @@ namespace Obritia.Database.Utilities
                 strId.Append("_");
                 strId.Append(i.ToString().PadLeft(5, '0'));
 
-                String contentPureHTML = string.Empty;
+                String contentNoHTML = string.Empty;
                 if (noHtml.Length > 1000)
                 {
-                    contentPureHTML = noHtml.Substring(0, 1000);
+                    contentNoHTML = noHtml.Substring(0, 1000);
                     noHtml = noHtml.Remove(0, 1000);
                 }
 
@@ -76,7 +76,7 @@ namespace Obritia.Database.Utilities
                     NoteId = noteModel.Id,
                     Id = strId.ToString(),
                     Content = contentAmendHTML,
-                    ContentNoHTML = contentPureHTML
+                    ContentNoHTML = contentNoHTML
                 };
                 i++;
                 note.NoteContents.Add(contents);

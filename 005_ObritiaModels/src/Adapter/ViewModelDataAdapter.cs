@@ -96,17 +96,17 @@ namespace Obritia.Models.Adapter
         /// A category with an empty ParentId is treated as top level, and ParentId must not be
         /// null. NotesCount leaves out deleted notes and notes whose SyncOperation is 3.
         /// </summary>
-        public static NoteCategoryViewModel ToCategoryViewModel(NoteCategory cateogry)
+        public static NoteCategoryViewModel ToCategoryViewModel(NoteCategory category)
         {
             NoteCategoryViewModel categoryViewModel = new NoteCategoryViewModel()
                                                       {
-                                                          Id = cateogry.Id,
-                                                          AccessLevel = cateogry.AccessLevel,
-                                                          ParentId = cateogry.ParentId,
-                                                          IsParentCategory = cateogry.ParentId.Length <= 0,
-                                                          Name = cateogry.Name,
+                                                          Id = category.Id,
+                                                          AccessLevel = category.AccessLevel,
+                                                          ParentId = category.ParentId,
+                                                          IsParentCategory = category.ParentId.Length <= 0,
+                                                          Name = category.Name,
                                                           NotesCount =
-                                                              cateogry.NoteItems.Where(
+                                                              category.NoteItems.Where(
                                                                   n => !n.Deleted && n.SyncOperation != 3).ToArray().Count()
                                                       };
             return categoryViewModel;

@@ -191,10 +191,10 @@ namespace Obritia.Models.ModelExtensions
             // Chunks are added in Id order. Ids built by UpdateFromGetNoteModel end in a
             // five-digit zero-padded index, so "_00002" sorts before "_00010". Without padding,
             // "10" would sort before "2" and the text would be rejoined out of order.
-            IOrderedEnumerable<NoteContents> noteContentses = note.NoteContents.OrderBy(co => co.Id);
-            foreach (NoteContents noteContentse in noteContentses)
+            IOrderedEnumerable<NoteContents> orderedContents = note.NoteContents.OrderBy(co => co.Id);
+            foreach (NoteContents noteContents in orderedContents)
             {
-                newNote.NoteContents.Add(noteContentse.Copy());
+                newNote.NoteContents.Add(noteContents.Copy());
             }
 
             return newNote;
@@ -422,7 +422,7 @@ namespace Obritia.Models.ModelExtensions
             builderKey.Append("_");
             builderKey.Append(index.ToString().PadLeft(5, '0'));
 
-            NoteContents itemt = new NoteContents
+            NoteContents lastContents = new NoteContents
             {
                 NoteId = getNoteModel.Id,
                 Id = builderKey.ToString(),
@@ -430,7 +430,7 @@ namespace Obritia.Models.ModelExtensions
                 ContentNoHTML = tempNoHtmlStr
             };
 
-            note.NoteContents.Add(itemt);
+            note.NoteContents.Add(lastContents);
             // Each attachment model is given this note's Id before conversion, so stored
             // attachments point at this note whatever the response said.
             foreach (var item in getNoteModel.Attachments)

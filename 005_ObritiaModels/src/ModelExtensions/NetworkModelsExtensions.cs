@@ -148,7 +148,7 @@ namespace Obritia.Models.ModelExtensions
 				    noHtmlContent = contentNoHtml.Substring(0, 1000);
 				    contentNoHtml = contentNoHtml.Remove(0, 1000);
 			    }
-			    string hasImgContent = contentHasImage.Substring(0, 1000); ;
+			    string hasImgContent = contentHasImage.Substring(0, 1000);
 			    contentHasImage = contentHasImage.Remove(0, 1000);
 			    
 			    NoteContents noteContents = new NoteContents()
@@ -170,14 +170,14 @@ namespace Obritia.Models.ModelExtensions
 		    noteContentIdSb.Append("_");
 		    noteContentIdSb.Append(newContentIdNo.ToString().PadLeft(5, '0'));
 
-		    NoteContents noteContents1 = new NoteContents()
+		    NoteContents lastContents = new NoteContents()
 		    {
 			    NoteId = getNoteModel.Id,
 			    Id = noteContentIdSb.ToString(),
 			    Content = contentHasImage,
 			    ContentNoHTML = contentNoHtml
 		    };
-		    noteItem.NoteContents.Add(noteContents1);
+		    noteItem.NoteContents.Add(lastContents);
         
 
 
@@ -276,7 +276,7 @@ namespace Obritia.Models.ModelExtensions
             };
 
 
-            var contentNoHtml = createNoteModel.Content;
+            var contentHtml = createNoteModel.Content;
             // The plain text is cut separately, as for server notes.
             var plainText = createNoteModel.Content.RemoveHtmlTag();
 
@@ -285,7 +285,7 @@ namespace Obritia.Models.ModelExtensions
 
             // Same 1000-character cut as above, but chunk ids are not zero-padded ("x_0" up to
             // "x_9", then "x_10"). ContentNoHTML receives the content without its tags.
-            while (contentNoHtml.Length > 1000)
+            while (contentHtml.Length > 1000)
             {
                 noteContentIdSb.Clear();
                 noteContentIdSb.Append(newId);
@@ -298,14 +298,14 @@ namespace Obritia.Models.ModelExtensions
                     noHtmlContent = plainText.Substring(0, 1000);
                     plainText = plainText.Remove(0, 1000);
                 }
-                string hasImgContent = contentNoHtml.Substring(0, 1000); ;
-                contentNoHtml = contentNoHtml.Remove(0, 1000);
+                string htmlContent = contentHtml.Substring(0, 1000);
+                contentHtml = contentHtml.Remove(0, 1000);
                 
                 NoteContents noteContents = new NoteContents()
                 {
                     NoteId = newId,
                     Id = noteContentIdSb.ToString(),
-                    Content = hasImgContent,
+                    Content = htmlContent,
                     ContentNoHTML = noHtmlContent
                 };
                 newContentIdNo++;
@@ -319,14 +319,14 @@ namespace Obritia.Models.ModelExtensions
             noteContentIdSb.Append("_");
             noteContentIdSb.Append(newContentIdNo.ToString());
 
-            NoteContents noteContents1 = new NoteContents()
+            NoteContents lastContents = new NoteContents()
             {
                 NoteId = newId,
                 Id = noteContentIdSb.ToString(),
-                Content = contentNoHtml,
+                Content = contentHtml,
                 ContentNoHTML = plainText
             };
-            noteItem.NoteContents.Add(noteContents1);
+            noteItem.NoteContents.Add(lastContents);
 
             return noteItem;
         }
