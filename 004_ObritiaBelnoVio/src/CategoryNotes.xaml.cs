@@ -24,6 +24,7 @@ namespace Obritia.BelnoVio
     using Obritia.Network;
     using Obritia.Utilities;
     using Obritia.Models.DatabaseModels;
+    using Obritia.Models.SyncModels;
 
     public partial class CategoryNotes : PhoneApplicationPage
     {
@@ -266,7 +267,7 @@ namespace Obritia.BelnoVio
                         // Unlike the other views, this one does not exclude notes with the delete
                         // sync operation. Any SyncOperation other than 0 counts as unsynced.
                         curNotes = (from n in db.NoteItems
-                                   where n.Deleted == false && n.SyncOperation != 0
+                                   where n.Deleted == false && n.SyncOperation != (int)SyncOperationTypes.None
                                    orderby n.UpdateTime descending
                                    select n).Skip(skip).Take(take).AsEnumerable()
                                    .Select(note => ViewModelDataAdapter.ToNoteItemViewModel(note));

@@ -162,7 +162,7 @@ namespace Obritia.BelnoVio
                     // Deleted != true keeps rows where Deleted is null or false.
                     return
                     (from n in db.NoteItems
-                    where n.Deleted != true && n.SyncOperation != 3
+                    where n.Deleted != true && n.SyncOperation != (int)SyncOperationTypes.Delete
                     orderby n.UpdateTime descending
                     select n).Skip(skip).Take(take).Select<NoteItem, NoteItemViewModel>(ViewModelDataAdapter.ToNoteItemViewModel).ToList();
                 };
@@ -214,7 +214,7 @@ namespace Obritia.BelnoVio
                 {
                     lastNotes =
                     (from n in db.NoteItems
-                    where n.Deleted != true && n.SyncOperation != 3
+                    where n.Deleted != true && n.SyncOperation != (int)SyncOperationTypes.Delete
                     orderby n.UpdateTime descending
                     select n).Skip(0).Take(25).Select<NoteItem, NoteItemViewModel>(ViewModelDataAdapter.ToNoteItemViewModel).ToList();
                 };
@@ -367,7 +367,7 @@ namespace Obritia.BelnoVio
             await Task.Run(()=>{
                 using (var db = new ObritiaNoteDataContext(ObritiaNoteDataContext.ConnectionString))
                 {
-                    unSyncNotesCount   =    (from n in db.NoteItems where n.Deleted != true && n.SyncOperation != 0 select n).Count();
+                    unSyncNotesCount   =    (from n in db.NoteItems where n.Deleted != true && n.SyncOperation != (int)SyncOperationTypes.None select n).Count();
                     encryptedNotesCount =   (from n in db.NoteItems where n.Encrypted == true  && n.Deleted != true select n).Count();
                     favNotesCount       =   (from n in db.NoteItems where n.Importance == "1"  && n.Deleted != true select n).Count();
                     recycledNotesCount  =   (from n in db.NoteItems where           n.Deleted == true select n).Count();

@@ -25,8 +25,8 @@ namespace Obritia.Sync {
 
     /// <summary>
     /// Keeps local categories, notes and attachments in step with the server. SyncOperation marks
-    /// local state: 0 means in step, 1 means created locally, 2 means modified locally, and 3 is
-    /// sent as a deletion.
+    /// local state: None means in step, Create means created locally, Update means modified
+    /// locally, and Delete is sent as a deletion.
     /// </summary>
     public sealed class ObritiaNoteSyncController {
 
@@ -228,10 +228,10 @@ namespace Obritia.Sync {
                 }
 
                 ObritiaNoteDataContext.WaitFree();
-                var localCategories = datacontext.NoteCategories.Where(c => c.SyncOperation == 0).ToList();
+                var localCategories = datacontext.NoteCategories.Where(c => c.SyncOperation == (int)SyncOperationTypes.None).ToList();
                 ObritiaNoteDataContext.SetFree();
                 // After this loop, localCategories holds only unchanged local categories
-                // (SyncOperation 0) that the server no longer lists. Those are deleted locally
+                // (SyncOperation None) that the server no longer lists. Those are deleted locally
                 // below. Categories with pending local changes are never removed here.
                 foreach (var cloudNewCategory in cloudCategories) {
                     foreach (var localCategory in localCategories) {
@@ -256,7 +256,7 @@ namespace Obritia.Sync {
                     OnNotesSyncInProgressEvent(new SyncInProgressEventArgs { 
                         Item = DbAdapter.ParseDataToNoteCategory(cloudNewCategory),
                         ItemType = SyncItemType.Category,
-                        OperationType = Obritia.Models.SyncModels.SyncOperationTypes.Create
+                        OperationType = SyncOperationTypes.Create
                     });
                 }
                 //delete the category source
@@ -266,7 +266,7 @@ namespace Obritia.Sync {
                     OnNotesSyncInProgressEvent(new SyncInProgressEventArgs {
                         Item = localCategory,
                         ItemType = SyncItemType.Category,
-                        OperationType = Obritia.Models.SyncModels.SyncOperationTypes.Delete
+                        OperationType = SyncOperationTypes.Delete
                     });
                 }
                 ObritiaNoteDataContext.WaitFree();
@@ -279,14 +279,14 @@ namespace Obritia.Sync {
                 }
 
                 ObritiaNoteDataContext.WaitFree();
-                var localNewCategoriesSet = new Queue<NoteCategory>(datacontext.NoteCategories.Where(n => n.SyncOperation == 1));
+                var localNewCategoriesSet = new Queue<NoteCategory>(datacontext.NoteCategories.Where(n => n.SyncOperation == (int)SyncOperationTypes.Create));
                 ObritiaNoteDataContext.SetFree();
 
                 #region Upload created category
                 // Creation is chained through the completion handler: each success dequeues and
                 // sends the next category. This thread waits for the chain to end, because the
                 // handler uses this data context, which the steps below use and then dispose. A
-                // failed upload ends the chain, and the remaining categories stay marked 1 until
+                // failed upload ends the chain, and the remaining categories stay marked Create until
                 // the next sync.
                 if (localNewCategoriesSet.Count > 0) {
                     var creationDone = new ManualResetEvent(false);
@@ -300,7 +300,7 @@ namespace Obritia.Sync {
                     networkHelper.NetworkCommunicationCompletedEvent += (sender, e) => {   
                         if (e.Success) {
                             GetCategoryModel uploadedCategoryModel = ObritiaJsonDataAdapter.ConvertDataToEntity<GetCategoryModel>(e.WebRequestData);
-                            localNewCategory.SyncOperation = 0;
+                            localNewCategory.SyncOperation = (int)SyncOperationTypes.None;
 
                             ObritiaNoteDataContext.WaitFree();
                             // Notes are moved to the server Id before the local category row is
@@ -346,7 +346,7 @@ namespace Obritia.Sync {
 
                 #region Delete category
                 ObritiaNoteDataContext.WaitFree();
-                localCategories = datacontext.NoteCategories.Where(c => c.SyncOperation == 3).ToList();
+                localCategories = datacontext.NoteCategories.Where(c => c.SyncOperation == (int)SyncOperationTypes.Delete).ToList();
                 ObritiaNoteDataContext.SetFree();
                 if (localCategories.Count > 0) {
                     var deleteCategories = new Queue<NoteCategory>(localCategories);
@@ -372,7 +372,7 @@ namespace Obritia.Sync {
                                     ObritiaNoteDataContext.SetFree();
                                 }
                                 // Set runs on failure too, so the loop moves on to the next
-                                // category. A failed item keeps SyncOperation 3 and is picked up
+                                // category. A failed item keeps SyncOperation Delete and is picked up
                                 // again on the next sync.
                                 autoEvent.Set();
                         };
@@ -389,7 +389,7 @@ namespace Obritia.Sync {
 
                 #region Modify category
                 ObritiaNoteDataContext.WaitFree();
-                localCategories = datacontext.NoteCategories.Where(c => c.SyncOperation == 2).ToList();
+                localCategories = datacontext.NoteCategories.Where(c => c.SyncOperation == (int)SyncOperationTypes.Update).ToList();
                 ObritiaNoteDataContext.SetFree();
                 if (localCategories.Count > 0) {
                     var modifiedCategories = new Queue<NoteCategory>(localCategories);
@@ -414,7 +414,7 @@ namespace Obritia.Sync {
                                     modifiedCategory.AccessLevel = uploadedModifiedCategory.AccessLevel;
                                     modifiedCategory.Name = uploadedModifiedCategory.Name;
                                     modifiedCategory.ParentId = uploadedModifiedCategory.ParentId;
-                                    modifiedCategory.SyncOperation = 0;
+                                    modifiedCategory.SyncOperation = (int)SyncOperationTypes.None;
                                     modifiedCategory.Type = uploadedModifiedCategory.Type;
                                     modifiedCategory.UserId = uploadedModifiedCategory.UserId;
                                     modifiedCategory.Version = uploadedModifiedCategory.Version;
@@ -462,7 +462,7 @@ namespace Obritia.Sync {
                     }
                 }
                 ObritiaNoteDataContext.WaitFree();
-                var localNotes = datacontext.NoteItems.Where(n => n.SyncOperation == 0).ToList();
+                var localNotes = datacontext.NoteItems.Where(n => n.SyncOperation == (int)SyncOperationTypes.None).ToList();
                 ObritiaNoteDataContext.SetFree();
                 foreach (var cloudNewNote in cloudNotes) {
                     foreach (var localNote in localNotes) {
@@ -495,18 +495,18 @@ namespace Obritia.Sync {
                                 NoteItem localNote = datacontext.NoteItems.SingleOrDefault(n => n.Id == noteModel.Id);
                                 NoteCategory noteCategory = datacontext.NoteCategories.SingleOrDefault(ct => ct.Id == noteModel.CategoryId);
                                 if (localNote != null) {
-                                    if (localNote.SyncOperation == 2) {
-                                        // A locally edited note (SyncOperation 2) whose stored
+                                    if (localNote.SyncOperation == (int)SyncOperationTypes.Update) {
+                                        // A locally edited note (SyncOperation Update) whose stored
                                         // ContentChecksum differs from the hash of the server's
                                         // content is in conflict. The local version is kept as a
-                                        // new note with a prefixed title and SyncOperation 1, so
+                                        // new note with a prefixed title and SyncOperation Create, so
                                         // the Create Note step below uploads it. The original row
                                         // is then overwritten with the server copy.
                                         if (localNote.ContentChecksum != noteModel.Content.GetHashCode().ToString()) {
                                             CreateNoteModel copyNoteModel = localNote.ToCreateNoteModel();
                                             NoteItem copyNote = copyNoteModel.ToNoteItem();
                                             copyNote.Title = string.Concat("副本 ", copyNoteModel.Title);
-                                            copyNote.SyncOperation = 1;
+                                            copyNote.SyncOperation = (int)SyncOperationTypes.Create;
                                             datacontext.NoteItems.InsertOnSubmit(copyNote);
                                             datacontext.SubmitChanges();
                                         }
@@ -576,7 +576,7 @@ namespace Obritia.Sync {
 
     #region Create Note
                 ObritiaNoteDataContext.WaitFree();
-                localNotes = datacontext.NoteItems.Where(n => n.SyncOperation == 1).ToList();
+                localNotes = datacontext.NoteItems.Where(n => n.SyncOperation == (int)SyncOperationTypes.Create).ToList();
                 ObritiaNoteDataContext.SetFree();
                 if (localNotes.Count > 0) {
                     var localNewNotes = new Queue<NoteItem>(localNotes);
@@ -598,7 +598,7 @@ namespace Obritia.Sync {
                                     GetNoteModel createSuccessModel = ObritiaJsonDataAdapter.ConvertDataToEntity<GetNoteModel>(e.WebRequestData);
                                     string preNoteId = curNewNote.Id;
                                     string newNoteId = createSuccessModel.Id;
-                                    curNewNote.SyncOperation = 0;
+                                    curNewNote.SyncOperation = (int)SyncOperationTypes.None;
                                     NoteCategory noteCategory = datacontext.NoteCategories.SingleOrDefault(c => c.Id == createSuccessModel.CategoryId);
                                     // If the server copy's category is not present locally, the
                                     // server note is not stored, but the local row is still
@@ -628,7 +628,7 @@ namespace Obritia.Sync {
                                         };
                                         attachmentHelper.NetworkCommunicationCompletedEvent += (uploadSender, uploadEventArgs) => {
                                             if (uploadEventArgs.Success) {
-                                                curAttachment.SyncOperation = 0;
+                                                curAttachment.SyncOperation = (int)SyncOperationTypes.None;
                                                 GetNoteAttachmentModel attachmentModel = ObritiaJsonDataAdapter.ConvertDataToEntity<GetNoteAttachmentModel>(uploadEventArgs.WebRequestData);
                                                 NoteAttachment attachItem = attachmentModel.ToNoteAttachment(AuthToken);
                                                 ObritiaNoteDataContext.WaitFree();
@@ -666,9 +666,9 @@ namespace Obritia.Sync {
                 
                 #region Update Note 
                 ObritiaNoteDataContext.WaitFree();
-                // Both locally deleted (3) and locally modified (2) notes are pushed through the
+                // Both locally deleted (Delete) and locally modified (Update) notes are pushed through the
                 // update endpoint.
-                localNotes = datacontext.NoteItems.Where(n => n.SyncOperation == 3 || n.SyncOperation == 2).ToList();
+                localNotes = datacontext.NoteItems.Where(n => n.SyncOperation == (int)SyncOperationTypes.Delete || n.SyncOperation == (int)SyncOperationTypes.Update).ToList();
                 ObritiaNoteDataContext.SetFree();
                 if (localNotes.Count > 0) {
 
@@ -684,16 +684,16 @@ namespace Obritia.Sync {
                             };
 
                         // The password header is sent only for live, encrypted notes that are not
-                        // marked 3 and have a password. Only the header carries the Base64 value;
+                        // marked Delete and have a password. Only the header carries the Base64 value;
                         // the stored password stays as typed, so a retried update encodes it once.
-                        if (!curModifiedNote.Deleted && curModifiedNote.SyncOperation != 3 && curModifiedNote.Encrypted && !string.IsNullOrEmpty(curModifiedNote.Password)) {
+                        if (!curModifiedNote.Deleted && curModifiedNote.SyncOperation != (int)SyncOperationTypes.Delete && curModifiedNote.Encrypted && !string.IsNullOrEmpty(curModifiedNote.Password)) {
                             var xUpdateControl = string.Format("password={0}", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(curModifiedNote.Password)));
                             networkHelper.Headers["X-Update-Control"] = xUpdateControl;
                         }
 
-                        // Notes marked 3 are not sent as DELETE. They go through the same update
+                        // Notes marked Delete are not sent as DELETE. They go through the same update
                         // request with the content left out.
-                        if (curModifiedNote.SyncOperation == 3) {
+                        if (curModifiedNote.SyncOperation == (int)SyncOperationTypes.Delete) {
                             networkHelper.Headers["X-Update-Control"] = "skip-content";
                         }
                         networkHelper.Data = curModifiedNote.ToGetNoteModelBytes();
@@ -727,7 +727,7 @@ namespace Obritia.Sync {
      #endregion
 
         /// <summary>
-        /// Uploads locally added attachments (1), then sends deletions (3), one request at a time.
+        /// Uploads locally added attachments (Create), then sends deletions (Delete), one request at a time.
         /// </summary>
         private void SyncAttachments(string noteId = "", SyncCompletedCallback completedCallback = null) {
             using (ObritiaNoteDataContext datacontext = new ObritiaNoteDataContext(ObritiaNoteDataContext.ConnectionString)) {
@@ -738,13 +738,13 @@ namespace Obritia.Sync {
                 // those of that note are.
                 if (noteId.Length != 0) {
                     ObritiaNoteDataContext.WaitFree();
-                    localNewAttachments = new Queue<NoteAttachment>(datacontext.NoteAttachments.Where(a => a.NoteId == noteId && a.SyncOperation == 1));
-                    localDeleteAttachments = new Queue<NoteAttachment>(datacontext.NoteAttachments.Where(ldna => ldna.NoteId == noteId && ldna.SyncOperation == 3));
+                    localNewAttachments = new Queue<NoteAttachment>(datacontext.NoteAttachments.Where(a => a.NoteId == noteId && a.SyncOperation == (int)SyncOperationTypes.Create));
+                    localDeleteAttachments = new Queue<NoteAttachment>(datacontext.NoteAttachments.Where(ldna => ldna.NoteId == noteId && ldna.SyncOperation == (int)SyncOperationTypes.Delete));
                     ObritiaNoteDataContext.SetFree();
                 } else {
                     ObritiaNoteDataContext.WaitFree();
-                    localNewAttachments = new Queue<NoteAttachment>(datacontext.NoteAttachments.Where(a => a.SyncOperation == 1));
-                    localDeleteAttachments = new Queue<NoteAttachment>(datacontext.NoteAttachments.Where(ldna => ldna.SyncOperation == 3));
+                    localNewAttachments = new Queue<NoteAttachment>(datacontext.NoteAttachments.Where(a => a.SyncOperation == (int)SyncOperationTypes.Create));
+                    localDeleteAttachments = new Queue<NoteAttachment>(datacontext.NoteAttachments.Where(ldna => ldna.SyncOperation == (int)SyncOperationTypes.Delete));
                     ObritiaNoteDataContext.SetFree();
                 }
 
@@ -763,13 +763,13 @@ namespace Obritia.Sync {
                         {
                             if (uploadEventArgs.Success) {
                                 GetNoteAttachmentModel createSuccessModel = ObritiaJsonDataAdapter.ConvertDataToEntity<GetNoteAttachmentModel>(uploadEventArgs.WebRequestData);
-                                curAttachment.SyncOperation = 0;
+                                curAttachment.SyncOperation = (int)SyncOperationTypes.None;
 
                                 var attachItem = NetworkModelsExtensions.ToNoteAttachment(createSuccessModel, AuthToken);
                                 NoteItem note = datacontext.NoteItems.SingleOrDefault(n => n.Id == attachItem.NoteId);
                                 // The local attachment row is replaced by the server copy only
                                 // when its note is found. Otherwise the local row stays, with
-                                // SyncOperation now 0.
+                                // SyncOperation now None.
                                 if (note != null) {
                                     note.NoteAttachments.Add(attachItem);
                                     datacontext.NoteAttachments.DeleteOnSubmit(curAttachment);
@@ -805,7 +805,7 @@ namespace Obritia.Sync {
                                 // The local removal is applied only if the note's version matches
                                 // the version the server reports from before the delete. The note
                                 // then takes the server's new version. On a mismatch the row stays
-                                // marked 3.
+                                // marked Delete.
                                 if (curDeleteAttach.NoteItem.Version == createSuccessModel.PreNoteVersion) {
                                     NoteItem note = curDeleteAttach.NoteItem;
                                     note.Version = createSuccessModel.NoteVersion;
@@ -845,7 +845,7 @@ namespace Obritia.Sync {
                             Id = "defaultCategory",
                             Name = "Recycle",
                             ParentId = "",
-                            SyncOperation = 0,
+                            SyncOperation = (int)SyncOperationTypes.None,
                             Type = "default",
                             UserId = 0,
                             Version = ""

@@ -10,6 +10,7 @@ using Obritia.Common;
 using Obritia.Database.DataContext;
 using Obritia.Models.Adapter;
 using Obritia.Models.NetworkModels;
+using Obritia.Models.SyncModels;
 using Obritia.Sync;
 using Obritia.Utilities;
 
@@ -71,13 +72,13 @@ namespace ObritiaExample
                     Console.WriteLine("  {0} [{1}]", category.Name, category.Id);
                 Console.WriteLine("Latest notes:");
                 var latest = (from n in db.NoteItems
-                              where n.Deleted != true && n.SyncOperation != 3
+                              where n.Deleted != true && n.SyncOperation != (int)SyncOperationTypes.Delete
                               orderby n.UpdateTime descending
                               select n).Take(25).ToList().Select(ViewModelDataAdapter.ToNoteItemViewModel);
                 foreach (var note in latest)
                     Console.WriteLine("  {0}: {1}", note.Title, note.ContentSummary);
                 Console.WriteLine("Unsynced {0}, encrypted {1}, starred {2}, trash {3}",
-                    (from n in db.NoteItems where n.Deleted != true && n.SyncOperation != 0 select n).Count(),
+                    (from n in db.NoteItems where n.Deleted != true && n.SyncOperation != (int)SyncOperationTypes.None select n).Count(),
                     (from n in db.NoteItems where n.Encrypted == true && n.Deleted != true select n).Count(),
                     (from n in db.NoteItems where n.Importance == "1" select n).Count(),
                     (from n in db.NoteItems where n.Deleted == true select n).Count());

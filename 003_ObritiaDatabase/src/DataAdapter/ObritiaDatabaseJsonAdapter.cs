@@ -6,6 +6,7 @@ using Obritia.Models.DatabaseModels;
 using System.IO.IsolatedStorage;
 using System.IO;
 using Obritia.Models.NetworkModels;
+using Obritia.Models.SyncModels;
 using Newtonsoft.Json;
 using Obritia.Utilities;
 
@@ -58,9 +59,9 @@ namespace Obritia.Database.DataAdapter
                         noteItem.Password = getNoteModel.Password;
                         noteItem.PasswordHint = getNoteModel.PasswordHint;
                         noteItem.SourceUrl = getNoteModel.SourceUrl;
-                        // Entities built from server data always get SyncOperation 0, here and in
+                        // Entities built from server data always get SyncOperation None, here and in
                         // every Parse method below.
-                        noteItem.SyncOperation = 0;
+                        noteItem.SyncOperation = (int)SyncOperationTypes.None;
                         noteItem.Tags = JsonConvert.SerializeObject(getNoteModel.Tags);
                         noteItem.Title = getNoteModel.Title;
                         noteItem.UpdateTime = getNoteModel.UpdateTime;
@@ -78,7 +79,7 @@ namespace Obritia.Database.DataAdapter
                         noteCategory.Id = getCategoryModel.Id;
                         noteCategory.Name = getCategoryModel.Name;
                         noteCategory.ParentId = getCategoryModel.ParentId;
-                        noteCategory.SyncOperation = 0;
+                        noteCategory.SyncOperation = (int)SyncOperationTypes.None;
                         noteCategory.Type = getCategoryModel.Type;
                         noteCategory.UserId = getCategoryModel.UserId;
                         noteCategory.Version = getCategoryModel.Version;
@@ -100,7 +101,7 @@ namespace Obritia.Database.DataAdapter
                         noteAttachment.UploadTime = getAttachmentModel.UploadTime;
                         noteAttachment.Url = getAttachmentModel.Url;
                         noteAttachment.Version = getAttachmentModel.Version;
-                        noteAttachment.SyncOperation = 0;
+                        noteAttachment.SyncOperation = (int)SyncOperationTypes.None;
                         return noteAttachment;
                     }
                     break;
@@ -140,7 +141,7 @@ namespace Obritia.Database.DataAdapter
                 Id = category.Id,
                 Name = category.Name,
                 ParentId = category.ParentId,
-                SyncOperation = 0,
+                SyncOperation = (int)SyncOperationTypes.None,
                 Type = category.Type,
                 UserId = category.UserId,
                 Version = category.Version
@@ -291,7 +292,7 @@ namespace Obritia.Database.DataAdapter
                 Password = noteModel.Password,
                 PasswordHint = noteModel.PasswordHint,
                 SourceUrl = noteModel.SourceUrl,
-                SyncOperation = 0,
+                SyncOperation = (int)SyncOperationTypes.None,
                 Tags = JsonConvert.SerializeObject(noteModel.Tags),
                 Title = noteModel.Title,
                 UpdateTime = noteModel.UpdateTime,
@@ -324,7 +325,7 @@ namespace Obritia.Database.DataAdapter
                 NoteId = attachmentModel.NoteId,
                 NoteVersion = attachmentModel.NoteVersion,
                 PreNoteVersion = attachmentModel.PreNoteVersion,
-                SyncOperation = 0,
+                SyncOperation = (int)SyncOperationTypes.None,
                 Type  = attachmentModel.Type,
                 UploadTime = attachmentModel.UploadTime,
                 Url = attachmentModel.Url,

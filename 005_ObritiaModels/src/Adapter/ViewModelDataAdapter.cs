@@ -2,6 +2,7 @@ using System;
 using Obritia.Models.ConfigurationModels;
 using Obritia.Models.DatabaseModels;
 using Obritia.Models.NetworkModels;
+using Obritia.Models.SyncModels;
 using Obritia.Models.ViewModels;
 using Obritia.Utilities;
 using System.Linq;
@@ -94,7 +95,7 @@ namespace Obritia.Models.Adapter
 
         /// <summary>
         /// A category with an empty ParentId is treated as top level, and ParentId must not be
-        /// null. NotesCount leaves out deleted notes and notes whose SyncOperation is 3.
+        /// null. NotesCount leaves out deleted notes and notes marked Delete.
         /// </summary>
         public static NoteCategoryViewModel ToCategoryViewModel(NoteCategory category)
         {
@@ -107,7 +108,7 @@ namespace Obritia.Models.Adapter
                                                           Name = category.Name,
                                                           NotesCount =
                                                               category.NoteItems.Where(
-                                                                  n => !n.Deleted && n.SyncOperation != 3).ToArray().Count()
+                                                                  n => !n.Deleted && n.SyncOperation != (int)SyncOperationTypes.Delete).ToArray().Count()
                                                       };
             return categoryViewModel;
         }
