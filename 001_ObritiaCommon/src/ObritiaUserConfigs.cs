@@ -27,8 +27,7 @@ namespace Obritia.Common
             get { return _userId; }
             set
             {
-                // IsNullOrWhiteSpace alone already covers null, empty and whitespace-only values.
-                if (string.IsNullOrEmpty(value) || string.IsNullOrWhiteSpace(value))
+                if (string.IsNullOrWhiteSpace(value))
                 { throw new ArgumentNullException(); }
 
                 // Only a changed id, or one whose stored file ClearUserConfigs removed, is

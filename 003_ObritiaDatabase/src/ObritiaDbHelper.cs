@@ -35,10 +35,7 @@ namespace Obritia.Database
                 }
                 else
                 {
-                    if (deleteNote.SyncOperation == (int)SyncOperationTypes.Create)
-                    {
-                        context.DeleteNote(noteId);
-                    }
+                    context.DeleteNote(noteId);
                 }
 
                 // Saves the flag, sync state or row removal in one submit.

@@ -3,7 +3,6 @@ namespace Obritia.Sync
     using System;
     using System.IO;
     using System.IO.IsolatedStorage;
-    using System.Threading;
     using Obritia.Models.Adapter;
     using Obritia.Models.NetworkModels;
     using Obritia.Network;
@@ -35,48 +34,15 @@ namespace Obritia.Sync
 
         #endregion
 
-        #region EventWrapper Fields
+        #region Events
 
-        private EventHandler<UpdateAccountEventArgs> onAccountUpdatedEvent;
-
-        #endregion
-
-        #region EventWrappers
-
-        public event EventHandler<UpdateAccountEventArgs> AccountUpdatedEvent
-        {
-            add
-            {
-                // Retries the compare-exchange until no other thread has changed the delegate
-                // between the read and the swap, so a concurrent subscription is never lost.
-                var handler = this.onAccountUpdatedEvent;
-                EventHandler<UpdateAccountEventArgs> eventHandler;
-                do
-                {
-                    eventHandler = handler;
-                    var value2 = (EventHandler<UpdateAccountEventArgs>) Delegate.Combine(eventHandler, value);
-                    handler = Interlocked.CompareExchange(ref this.onAccountUpdatedEvent, value2, eventHandler);
-                } while (handler != eventHandler);
-            }
-
-            remove
-            {
-                var handler = this.onAccountUpdatedEvent;
-                EventHandler<UpdateAccountEventArgs> eventHandler;
-                do
-                {
-                    eventHandler = handler;
-                    var value2 = (EventHandler<UpdateAccountEventArgs>) Delegate.Remove(eventHandler, value);
-                    handler = Interlocked.CompareExchange(ref this.onAccountUpdatedEvent, value2, eventHandler);
-                } while (handler != eventHandler);
-            }
-        }
+        public event EventHandler<UpdateAccountEventArgs> AccountUpdatedEvent;
 
         protected void OnAccountUpdatedEvent(UpdateAccountEventArgs e)
         {
             // A local copy keeps a concurrent remove between the null check and the call from
             // leaving a null delegate.
-            var handler = this.onAccountUpdatedEvent;
+            var handler = this.AccountUpdatedEvent;
             if (handler != null)
             {
                 handler(this, e);

@@ -23,7 +23,7 @@ namespace Obritia.Utilities
             // Start the worker thread
             Thread.Start();
 
-            // Register for SomeApp's Exit event so we can shutdown the worker thread
+            // Register for the Application's Exit event so we can shutdown the worker thread
             Application.Current.Exit += HandleApplicationExit;
 
             // 记录是否调整网络下载及显示参数  2012年4月18日
@@ -75,7 +75,7 @@ namespace Obritia.Utilities
             Queue<PendingRequest> localPendingRequests = new Queue<PendingRequest>();
             Queue<IAsyncResult> localPendingResponses = new Queue<IAsyncResult>();
 
-            while (true != _exiting)
+            while (!_exiting)
             {
                 lock (SyncBlock)
                 {
@@ -181,49 +181,45 @@ namespace Obritia.Utilities
                 {
                     var dispatcher = Deployment.Current.Dispatcher;
 
-                    Action _action = null;
-                    if (null == _action)
+                    Action action = () =>
                     {
-                        _action = () => 
+                        while (0 < pendingCompletions.Count)
                         {
-                            while (0 < pendingCompletions.Count)
+                            var pendingCompletion = pendingCompletions.Dequeue();
+                            
+                            // Handle the case where the image has already been replaced by some other URI
+                            // during the short processing latency.
+                            if (GetUriSource(pendingCompletion.Image) == pendingCompletion.Uri)
                             {
-                                var pendingCompletion = pendingCompletions.Dequeue();
-                                
-                                // Handle the case where the image has already been replaced by some other URI
-                                // during the short processing latency.
-                                if (GetUriSource(pendingCompletion.Image) == pendingCompletion.Uri)
+                                if (!IsImageCached(pendingCompletion.Uri))
+                                    CacheImage(pendingCompletion.Stream, pendingCompletion.Uri);
+
+                                try
                                 {
-                                    if (!IsImageCached(pendingCompletion.Uri))
-                                        CacheImage(pendingCompletion.Stream, pendingCompletion.Uri);
-
-                                    try
-                                    {
-                                        if (pendingCompletion.Stream.CanSeek)
-                                            pendingCompletion.Stream.Position = 0;
-                                        var bitmap = new BitmapImage();
-                                        bitmap.SetSource(pendingCompletion.Stream);
-                                        // The following line causes the coupling of the static property UriSource
-                                        // and the dependency property Source to break, because we change the value
-                                        // here inside, without any of that first making a pass through
-                                        // either property.
-                                        ImageSource newSource = bitmap;
-                                        pendingCompletion.Image.Source = newSource;
-                                    }
-                                    catch (Exception)
-                                    {
-                                        //Sometimes bitmap.SetSource doesn't work because of an invalid file. The cached copy is removed,
-                                        //  so the next load downloads the image again.
-                                        pendingCompletion.Stream.Dispose();
-                                        RemoveCachedImage(pendingCompletion.Uri);
-                                    }
+                                    if (pendingCompletion.Stream.CanSeek)
+                                        pendingCompletion.Stream.Position = 0;
+                                    var bitmap = new BitmapImage();
+                                    bitmap.SetSource(pendingCompletion.Stream);
+                                    // The following line causes the coupling of the static property UriSource
+                                    // and the dependency property Source to break, because we change the value
+                                    // here inside, without any of that first making a pass through
+                                    // either property.
+                                    ImageSource newSource = bitmap;
+                                    pendingCompletion.Image.Source = newSource;
                                 }
-
-                                pendingCompletion.Stream.Dispose();
+                                catch (Exception)
+                                {
+                                    //Sometimes bitmap.SetSource doesn't work because of an invalid file. The cached copy is removed,
+                                    //  so the next load downloads the image again.
+                                    pendingCompletion.Stream.Dispose();
+                                    RemoveCachedImage(pendingCompletion.Uri);
+                                }
                             }
-                        };
-                    }
-                    dispatcher.BeginInvoke(_action);
+
+                            pendingCompletion.Stream.Dispose();
+                        }
+                    };
+                    dispatcher.BeginInvoke(action);
                 }
             }
         }

@@ -328,8 +328,7 @@ namespace Obritia.Database.DataContext
                     // also throws if more than one category has the type default.
                     throw new InvalidOperationException("No category");
                 }
-                var categoryId = noteCategoryItem.Id;
-                noteModel.CategoryId = categoryId;
+                noteModel.CategoryId = noteCategoryItem.Id;
             }
             //判断NoteItem中是否存在相同Id的记录
             NoteItem note;
@@ -648,8 +647,7 @@ namespace Obritia.Database.DataContext
             keySb.Append(noteModel.Id);
             keySb.Append("_");
             keySb.Append(index);
-            NoteContents contents;
-            contents = new NoteContents
+            NoteContents contents = new NoteContents
             {
                 NoteId = noteModel.Id,
                 Id = keySb.ToString(),

@@ -108,7 +108,7 @@ namespace Obritia.Models.Adapter
                                                           Name = category.Name,
                                                           NotesCount =
                                                               category.NoteItems.Where(
-                                                                  n => !n.Deleted && n.SyncOperation != (int)SyncOperationTypes.Delete).ToArray().Count()
+                                                                  n => !n.Deleted && n.SyncOperation != (int)SyncOperationTypes.Delete).Count()
                                                       };
             return categoryViewModel;
         }

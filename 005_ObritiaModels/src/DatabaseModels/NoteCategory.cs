@@ -1,6 +1,3 @@
-using System.Data.Linq;
-using System.Data.Linq.Mapping;
-
 using System;
 using System.ComponentModel;
 using System.Data.Linq;

@@ -1,6 +1,3 @@
-using System.Data.Linq;
-using System.Data.Linq.Mapping;
-
 namespace Obritia.Models.DatabaseModels
 {
     using System;

@@ -84,8 +84,7 @@ namespace Obritia.Network.NetworkCommunicator
             if (!IsBusy)
                 return;
             IsBusy = false;
-            var tempHandler = NetworkCommunicationCompletedEvent;
-            tempHandler?.Invoke(this, e);
+            NetworkCommunicationCompletedEvent?.Invoke(this, e);
         }
 
         /// <summary>
