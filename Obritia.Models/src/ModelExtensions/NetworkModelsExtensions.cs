@@ -19,7 +19,7 @@ namespace Obritia.Models.ModelExtensions
     public static class NetworkModelsExtensions
     {
         /// <summary>
-        /// A category downloaded from the server starts with SyncOperation NoAction.
+        /// A category downloaded from the server starts with SyncOperation None.
         /// </summary>
         public static NoteCategory ToNoteCategory(this GetCategoryModel getCategoryModel)
         {
@@ -53,7 +53,7 @@ namespace Obritia.Models.ModelExtensions
             {
                 GetNoteAttachmentModel firstAttachment = imageAttachments.FirstOrDefault();
                 if (firstAttachment != null) {
-                    System.Text.StringBuilder modifiedImageUrl = new System.Text.StringBuilder((firstAttachment.Url));
+                    System.Text.StringBuilder modifiedImageUrl = new System.Text.StringBuilder(firstAttachment.Url);
                     modifiedImageUrl.Append("?auth=");
                     modifiedImageUrl.Append(authToken);
                     firstImage = modifiedImageUrl.ToString();
@@ -63,7 +63,7 @@ namespace Obritia.Models.ModelExtensions
 	            // Without an image attachment, the thumbnail falls back to the first <img> tag in
 	            // the HTML content.
 	            var regImg = new Regex(@"<img\b[^<>]*?\bsrc[\s\t\r\n]*=[\s\t\r\n]*[""']?[\s\t\r\n]*(?<imgUrl>[^\s\t\r\n""'<>]*)[^<>]*?/?[\s\t\r\n]*>", RegexOptions.IgnoreCase);
-	            var matchImgs = regImg.Match(getNoteModel.Content.ToString());
+	            var matchImgs = regImg.Match(getNoteModel.Content);
 	            if(matchImgs.Success) {
 		            // Only a double-quoted http src is taken. If the first img is a GIF, the note
 		            // gets no thumbnail, even when a later img would qualify.

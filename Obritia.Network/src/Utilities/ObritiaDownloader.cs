@@ -129,7 +129,7 @@ namespace Obritia.Network.Utilities
                     downloadCompleted.Invoke(sender, downloadedEvent);
                 };
 
-            int downloaderId = (_downloaderId++);
+            int downloaderId = _downloaderId++;
 
             _webClients.Add(downloaderId, webClient);
             CurrentDownloadingCounts = _webClients.Count;
