@@ -120,8 +120,6 @@ namespace Obritia.Sync {
                             SyncAttachments();
                         });
                     });
-                } catch (Exception ex) {
-                    throw ex;
                 } finally {
                     // IsSyncing is reset and the completed event is raised exactly once per
                     // started sync, on every path.
