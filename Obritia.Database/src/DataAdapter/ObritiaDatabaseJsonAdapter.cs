@@ -125,12 +125,12 @@ namespace Obritia.Database.DataAdapter
         public override NoteCategory ParseDataToNoteCategory(byte[] data)
         {
             string jsData = Encoding.UTF8.GetString(data, 0, data.Length);
-            Object obj = JsonConvert.DeserializeObject<GetCategoryModel>(jsData);
-            if (!(obj is GetCategoryModel))
+            GetCategoryModel categoryModel = JsonConvert.DeserializeObject<GetCategoryModel>(jsData);
+            if (categoryModel == null)
             {
                 return null;
             }
-            return ParseDataToNoteCategory((GetCategoryModel)obj);
+            return ParseDataToNoteCategory(categoryModel);
         }
 
         public override NoteCategory ParseDataToNoteCategory(GetCategoryModel category)
