@@ -664,8 +664,8 @@ namespace Obritia.Sync {
                 
                 #region Update Note 
                 ObritiaNoteDataContext.WaitFree();
-                // Both locally deleted (Delete) and locally modified (Update) notes are pushed through the
-                // update endpoint.
+                // Both locally deleted (Delete) and locally modified (Update) notes are pushed
+                // through the update endpoint.
                 localNotes = datacontext.NoteItems.Where(n => n.SyncOperation == (int)SyncOperationTypes.Delete || n.SyncOperation == (int)SyncOperationTypes.Update).ToList();
                 ObritiaNoteDataContext.SetFree();
                 if (localNotes.Count > 0) {
@@ -725,7 +725,8 @@ namespace Obritia.Sync {
      #endregion
 
         /// <summary>
-        /// Uploads locally added attachments (Create), then sends deletions (Delete), one request at a time.
+        /// Uploads locally added attachments (Create), then sends deletions (Delete), one request
+        /// at a time.
         /// </summary>
         private void SyncAttachments(string noteId = "", SyncCompletedCallback completedCallback = null) {
             using (ObritiaNoteDataContext datacontext = new ObritiaNoteDataContext(ObritiaNoteDataContext.ConnectionString)) {
